@@ -127,7 +127,7 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
             _sys.Services.Supprimer(svc.Nom);
             // Le service n'existe plus : son état de suspension ne vaut plus rien.
             _sys.Registre.SupprimerValeur(Ruche.Machine,
-                "Software\\PelsaVel\\Installeur NM\\Services suspendus", svc.Nom);
+                "Software\\PelsaVel\\ZalneVo\\Services suspendus", svc.Nom);
             Installateur.RetirerRegleService(_sys, svc, _j);
             _j.Ecrire("Service « " + svc.Nom + " » supprimé" +
                 (svc.DossierDonnees != null ? " ; données conservées : " + svc.DossierDonnees : ""));
@@ -394,7 +394,7 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
             NomProduit = _cfg.Nom,
             Portee = i.Portee == Portee.Machine ? "machine" : "utilisateur",
             Dossier = i.Dossier,
-            PareFeu = _cfg.PareFeu.Count > 0,
+            PareFeu = _cfg.RegleParefeu.Count > 0,
             Associations = _cfg.Associations.Count > 0,
         };
         // Each configured shortcut is expected in two places: the product's menu folder and the
@@ -427,7 +427,7 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
         {
             try
             {
-                if (_sys.Services.Etat(s.Nom) != ServiceEtat.Absent)
+                if (_sys.Services.Etat(s.Nom) != EtatService.Absent)
                     m.Service = new ServiceInstalle
                     {
                         Nom = s.Nom,

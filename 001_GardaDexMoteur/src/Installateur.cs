@@ -1187,7 +1187,7 @@ public sealed class Installateur
         }
 
         // Pare-feu : avec des droits d'administrateur seulement
-        if (_cfg.PareFeu.Count > 0)
+        if (_cfg.RegleParefeu.Count > 0)
         {
             // Without administrator rights no rule is created and the manifest flag stays false.
             if (_sys.EstAdministrateur)
@@ -1198,7 +1198,7 @@ public sealed class Installateur
                 _sys.Executer(netsh,
                     "advfirewall firewall delete rule name=\"" + EntreGuillemets(_cfg.Nom) + "\"",
                     TimeSpan.FromSeconds(30));
-                foreach (var r in _cfg.PareFeu)
+                foreach (var r in _cfg.RegleParefeu)
                 {
                     // A "programme" rule allows the executable; any other type allows the given
                     // protocol and local port.

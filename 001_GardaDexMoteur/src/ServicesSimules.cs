@@ -36,7 +36,7 @@ public sealed class ServicesSimules(string racine) : IServicesWindows
     /// </summary>
     public EtatService Etat(string nom)
         => Lire().TryGetValue(nom, out var it)
-            ? (it["etat"] == "en marche" ? EtatService.EnMarche : it["etat"] == "arrêté" ? EtatService.Arrete : EtatService.Autre)
+            ? (it["etat"] == "en marche" ? EtatService.Execution : it["etat"] == "arrêté" ? EtatService.Arrete : EtatService.Autre)
             : EtatService.Absent;
     public bool CreerOuMettreAJour(DefinitionService d)
     {
