@@ -618,6 +618,50 @@ public sealed class Installateur
                                     : EtatFinalService.Arrete,
                                 sI.NomAffiche, null);
     }
+    /// <summary>--installer-service : installe ou répare le service déclaré d'une installation pour
+    /// tous les utilisateurs, puis le démarre. Codes : 0, 3 droits d'administrateur absents, 5 aucune
+    /// installation pour tous les utilisateurs, 6 aucun service déclaré, 7 service non démarré.</summary>
+    public static int InstallerOuReparerService(ConfigProduit cfg, ISysteme sys, Journal j, string? dossier,
+        string exe, out BilanService bilan)
+    {
+        bilan = BilanService.SansObjet;
+        // Sans dossier désigné : celui du programme s'il porte le manifeste, sinon celui enregistré.
+        var ici = Path.GetDirectoryName(exe);
+        dossier ??= ici is not null && File.Exists(Path.Combine(ici, "nm-installation.json")) ? ici : null;
+        var i = new Desinstallateur(cfg, sys, j).Trouver(dossier);
+        if (i?.Manifeste is null || i.Portee != Portee.Machine)
+        {
+            j.Ecrire("Service Windows : aucune installation pour tous les utilisateurs");
+            return 5;
+        }
+        if (cfg.Service is null)
+        {
+            j.Ecrire("Service Windows : aucun service déclaré par le produit");
+            return 6;
+        }
+        if (!sys.EstAdministrateur)
+        {
+            j.Ecrire("Service Windows : droits d'administrateur absents");
+            return 3;
+        }
+        var ins = new Installateur(cfg, sys, j);
+        try
+        {
+            // Compagnon du service : copie du désinstalleur, s'il manque.
+            var compagnon = Path.Combine(i.Dossier, "nm-service.exe");
+            if (!File.Exists(compagnon))
+                File.Copy(Path.Combine(i.Dossier, i.Manifeste.Desinstalleur ?? NomDesinstalleurDe(cfg)), compagnon);
+            bilan = ins.PoserService(i.Dossier, i.Manifeste, ins.ServiceExistant(i.Manifeste), demarrer: true, etaitEnMarche: false);
+        }
+        catch (Exception e) when (e is InstallationEchouee or IOException or UnauthorizedAccessException)
+        {
+            j.Ecrire("Échec : " + e.Message);
+            Console.Error.WriteLine(e.Message);
+            return (e as InstallationEchouee)?.Code ?? 1;
+        }
+        return bilan.Etat == EtatFinalService.EnMarche ? 0 : 7;
+    }
+
     /// <summary>Normalise le dossier saisi : ajoute le dossier du produit à un dossier existant non
     /// vide qui ne contient pas déjà le produit.</summary>
     public string DossierChoisi(string saisi)

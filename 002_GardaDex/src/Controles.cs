@@ -125,7 +125,7 @@ public sealed class LienNm : TextBlock
         Cursor = new Cursor(StandardCursorType.Hand);
         Focusable = true;
         IsTabStop = true;
-        PointerEntered += (_, _) => TextDecorations = TextDecorations.Underline;
+        PointerEntered += (_, _) => TextDecorations = Avalonia.Media.TextDecorations.Underline;
         PointerExited += (_, _) => TextDecorations = null;
         PointerReleased += (_, e) => { if (e.InitialPressMouseButton == MouseButton.Left) Clic?.Invoke(); };
         // Handling the key keeps Enter or Space from also reaching ancestors once the link has

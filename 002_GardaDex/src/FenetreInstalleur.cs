@@ -177,7 +177,7 @@ public sealed class FenetreInstalleur : Window
         _metaDroite = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         _metaDroite.Children.Add(_pastille);
         _metaDroite.Children.Add(_metaD);
-        _racine.Children.Add(GarneDex.Pos(_metaDroite, right: 54, top: 370));
+        _racine.Children.Add(GarneDex.Pos(_metaDroite, droite: 54, haut: 370));
 
         // The rail is 652 px wide, which is 760 minus a 54-px margin on each side. Barre scales
         // fractions against the same 652.
@@ -454,9 +454,9 @@ public sealed class FenetreInstalleur : Window
     /// </summary>
     private string TexteBoutonInstaller => _analyse!.Mode switch
     {
-        ModeInstallation.MiseAJour or ModeInstallation.MiseAJour64 => Textes.T("Mettre à jour"),
-        ModeInstallation.MemeVersion => Textes.T("Mettre à jour"),
-        ModeInstallation.Retrogradation => Textes.T("Installer cette version"),
+        ModeInstallation.Mise_a_jour or ModeInstallation.Migration => Textes.T("Mettre à jour"),
+        ModeInstallation.Reparation => Textes.T("Mettre à jour"),
+        ModeInstallation.Reinstallation => Textes.T("Installer cette version"),
         _ => Textes.T("Installer")
     };
 
@@ -467,15 +467,15 @@ public sealed class FenetreInstalleur : Window
         // For updates, the installed version comes from Existante, then from the first entry of
         // Anciennes, and finally "?". For a fresh install, the required disk space is shown
         // instead.
-        if (a.Mode is ModeInstallation.MiseAJour or ModeInstallation.MiseAJour64)
+        if (a.Mode is ModeInstallation.Mise_a_jour or ModeInstallation.Migration)
             meta = Textes.T("Version installée : {0}", a.Existante?.Version ?? a.Anciennes.FirstOrDefault()?.Version ?? "?");
-        else if (a.Mode == ModeInstallation.MemeVersion) meta = Textes.T("Cette version est déjà installée");
-        else if (a.Mode == ModeInstallation.Retrogradation) meta = Textes.T("Version plus récente installée : {0}", a.Existante?.Version);
+        else if (a.Mode == ModeInstallation.Reparation) meta = Textes.T("Cette version est déjà installée");
+        else if (a.Mode == ModeInstallation.Reinstallation) meta = Textes.T("Version plus récente installée : {0}", a.Existante?.Version);
         else meta = Textes.T("Espace nécessaire : {0}", Textes.Taille(EspaceAffiche));
 
         // Only a downgrade gets a coloured (orange) dot. The step text warns in advance when
         // administrator rights will be requested.
-        Page(true, Version, meta, a.Mode == ModeInstallation.Retrogradation ? Orange : null, 0,
+        Page(true, Version, meta, a.Mode == ModeInstallation.Reinstallation ? Orange : null, 0,
             a.BesoinAdministrateur ? Textes.T("Droits d'administrateur demandés à l'étape suivante") : Textes.T("Prêt à installer"));
 
         var options = new LienNm(_t, Textes.T("Options d'installation"), 13);
@@ -488,9 +488,9 @@ public sealed class FenetreInstalleur : Window
         // The scope-change message takes precedence over the mode messages. A fresh install or a
         // downgrade shows the product description.
         Info(a.ChangementPortee ? Textes.T("{0} sera installé pour tous les utilisateurs et l'installation actuelle retirée. Vos documents, réglages et votre licence sont conservés.", _cfg.Nom)
-            : a.Mode is ModeInstallation.MiseAJour or ModeInstallation.MiseAJour64
+            : a.Mode is ModeInstallation.Mise_a_jour or ModeInstallation.Migration
                 ? Textes.T("{0} {1} remplacera la version installée. Vos documents, réglages et votre licence sont conservés.", _cfg.Nom, _cfg.Version)
-            : a.Mode == ModeInstallation.MemeVersion ? Textes.T("Les fichiers de {0} sont remplacés par ceux de cet installeur. Vos documents, réglages et votre licence sont conservés.", _cfg.Nom)
+            : a.Mode == ModeInstallation.Reparation ? Textes.T("Les fichiers de {0} sont remplacés par ceux de cet installeur. Vos documents, réglages et votre licence sont conservés.", _cfg.Nom)
             : _ctx.Description);
     }
 
@@ -702,7 +702,7 @@ public sealed class FenetreInstalleur : Window
         // disables the button again.
         var installer = Bouton(TexteBoutonInstaller, () => { _opt.ContratAccepte = true; VerifierOuvertPuisInstaller(); }, hauteur: 36);
         installer.IsEnabled = false;
-        var accord = new CaseNm(_t, Textes.T("J'accepte les termes du contrat de licence"), coche: false, taille: 13);
+        var accord = new CaseNm(_t, Textes.T("J'accepte les termes du contrat de licence"), cochee: false, taille: 13);
         accord.Change += v => installer.IsEnabled = v;
         _zone.Children.Add(GarneDex.Pos(accord, 54, 360));
 
@@ -970,7 +970,7 @@ public sealed class FenetreInstalleur : Window
         // separator and joined to the installation folder, so "bin\app.exe" becomes "bin/app.exe"
         // under the folder on Linux.
         string exe = Path.Combine(a.Dossier, _cfg.Executable.Replace('\\', Path.DirectorySeparatorChar));
-        Page(true, Version, a.Mode is ModeInstallation.MiseAJour or ModeInstallation.MiseAJour64
+        Page(true, Version, a.Mode is ModeInstallation.Mise_a_jour or ModeInstallation.Migration
             ? Textes.T("Mise à jour réussie")
             : Textes.T("Installation réussie"), Vert, 1, Textes.T("{0} est installé", _cfg.Nom));
         _code = 0;
@@ -999,7 +999,7 @@ public sealed class FenetreInstalleur : Window
         if (_inst!.Bilan.Texte is { } bilan)
         {
             _etape.Text = bilan;
-            if (_inst.Bilan.Etat == EtatFinalService.Echec) _etape.Foreground = new SolidColorBrush(Rouge);
+            if (_inst.Bilan.Etat == EtatFinalService.EchecDemarrage) _etape.Foreground = new SolidColorBrush(Rouge);
         }
         // Message de fin, suivi du lien optionnel [LienFin] du produit.
         if (_cfg.LienFin is not null)
