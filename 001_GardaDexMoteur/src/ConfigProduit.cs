@@ -106,7 +106,7 @@ public sealed class Raccourci
     }
 
     public string Nom { get; set; } = "";
-    public string? Cible { get; set; } = "";
+    public string? Cible { get; set; }
     public string? Arguments { get; set; }
     public string? Description { get; set; }
     public bool Bureau { get; set; }
