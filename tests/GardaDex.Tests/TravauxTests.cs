@@ -1,0 +1,86 @@
+using GardaDex;
+using GardaDex.Moteur;
+using Xunit;
+
+namespace GardaDex.Tests;
+
+/// <summary>Each job run as its user runs it: Program.Main in simulation with the sample product.</summary>
+public class TravauxTests : IDisposable
+{
+    static readonly string Depot = Remonter(AppContext.BaseDirectory);
+    static readonly string Charge = Path.Combine(Depot, "exemple", "exemple.nmcharge");
+    readonly string _racine = Path.Combine(Path.GetTempPath(), "nm-tests-" + Guid.NewGuid().ToString("N"));
+
+    static string Remonter(string d) => File.Exists(Path.Combine(d, "GardaDex.sln")) ? d : Remonter(Path.GetDirectoryName(d)!);
+
+    public void Dispose() { if (Directory.Exists(_racine)) Directory.Delete(_racine, true); }
+
+    int Lancer(params string[] args) => Program.Main([.. args, "--racine-simulation=" + _racine, "--journal=" + Path.Combine(_racine, "journal.log")]);
+    string Journal => File.ReadAllText(Path.Combine(_racine, "journal.log"));
+    string Dossier => Path.Combine(_racine, "Utilisateur", "AppData", "Local", "Programs", "PelsaVel", "Exemple NM");
+
+    [Fact]
+    public void InstallationPuisDesinstallationSilencieuses()
+    {
+        Assert.Equal(0, Lancer("/S", "--charge=" + Charge));
+        Assert.True(File.Exists(Path.Combine(Dossier, "Exemple.exe")));
+        Assert.True(File.Exists(Path.Combine(_racine, "Utilisateur", "Bureau", "Exemple NM.lnk")));
+        var reg = new RegistreSimule(Path.Combine(_racine, "registre.json"));
+        Assert.Equal(Dossier, reg.LireTexte(Ruche.Utilisateur, @"Software\Microsoft\Windows\CurrentVersion\Uninstall\exemple-nm", "InstallLocation"));
+
+        // A second start reads back what the first wrote: same version, so a repair.
+        Assert.Equal(0, Lancer("/S", "--charge=" + Charge));
+        Assert.Contains("Analyse : Reparation", Journal);
+
+        Assert.Equal(0, Lancer("/S", "--desinstaller", "--depuis-temp"));
+        Assert.False(Directory.Exists(Dossier));
+        Assert.False(reg.CleExiste(Ruche.Utilisateur, @"Software\Microsoft\Windows\CurrentVersion\Uninstall\exemple-nm"));
+    }
+
+    [Fact]
+    public void ChargeEndommageeArreteLInstallation()
+    {
+        Directory.CreateDirectory(_racine);
+        var abimee = Path.Combine(_racine, "abimee.nmcharge");
+        var octets = File.ReadAllBytes(Charge);
+        octets[40] ^= 0xFF;  // inside the archive, after the base
+        File.WriteAllBytes(abimee, octets);
+        Assert.Equal(1, Lancer("/S", "--charge=" + abimee));
+        Assert.Contains("incomplet ou endommagé", Journal);
+        Assert.False(Directory.Exists(Dossier));
+    }
+
+    [Fact]
+    public void AideEtServiceSansInstallationMachine()
+    {
+        Assert.Equal(0, Lancer("--help"));
+        Assert.Contains("Codes de sortie", Journal);
+        Assert.Equal(0, Lancer("/S", "--charge=" + Charge));
+        // The service needs an installation for all users: code 5 on a per-user one.
+        Assert.Equal(5, Lancer("--installer-service", "--simulation-admin", "--dossier-installe=" + Dossier));
+        // The host finds no manifest next to the test runner.
+        Assert.Equal(1, HoteService.Lancer("ExempleNM"));
+    }
+
+    [Fact]
+    public void InstallationMachineAvecService()
+    {
+        Assert.Equal(0, Lancer("/S", "--tous-les-utilisateurs", "--simulation-admin", "--charge=" + Charge));
+        var dossier = Path.Combine(_racine, "Program Files", "PelsaVel", "Exemple NM");
+        var m = ManifesteInstallation.Lire(dossier)!;
+        Assert.Equal("ExempleNM", m.Service!.Nom);
+        Assert.True(File.Exists(Path.Combine(dossier, "nm-service.exe")));
+        Assert.Equal(EtatService.Execution, new ServicesSimules(_racine).Etat("ExempleNM"));
+        Assert.Contains("advfirewall firewall add rule name=\"Exemple NM Service\"", File.ReadAllText(Path.Combine(_racine, "commandes.log")));
+        // --installer-service repairs and restarts it.
+        Assert.Equal(0, Lancer("--installer-service", "--simulation-admin", "--dossier-installe=" + dossier));
+    }
+
+    [Fact]
+    public void TextesEnAnglais()
+    {
+        Assert.Equal("Installation complete", Textes.Traduire("en", "Installation terminée"));
+        Assert.Equal("Version 1.2", Textes.Traduire("en", "Version {0}", "1.2"));
+        Assert.Equal("Installation terminée", Textes.Traduire("fr", "Installation terminée"));
+    }
+}
