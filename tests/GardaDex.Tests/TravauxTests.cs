@@ -1,6 +1,15 @@
 using GardaDex;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using GardaDex.Moteur;
 using Xunit;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(GardaDex.Tests.TravauxTests))]
 
 namespace GardaDex.Tests;
 
@@ -18,6 +27,50 @@ public class TravauxTests : IDisposable
     int Lancer(params string[] args) => Program.Main([.. args, "--racine-simulation=" + _racine, "--journal=" + Path.Combine(_racine, "journal.log")]);
     string Journal => File.ReadAllText(Path.Combine(_racine, "journal.log"));
     string Dossier => Path.Combine(_racine, "Utilisateur", "AppData", "Local", "Programs", "PelsaVel", "Exemple NM");
+
+    public static AppBuilder BuildAvaloniaApp()
+        => Program.BuildAvaloniaApp(Contexte.Charger(["--simulation"])).UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    // Opens the window as App does and pumps the dispatcher until the given text shows.
+    static FenetreInstalleur Ouvrir(params string[] args)
+    {
+        var f = new FenetreInstalleur(Contexte.Charger(args), null);
+        f.Show();
+        return f;
+    }
+
+    static void Attendre(Window f, string texte)
+    {
+        for (var fin = DateTime.Now.AddSeconds(20); !f.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == texte); Thread.Sleep(10))
+        {
+            Assert.True(DateTime.Now < fin, "absent : " + texte + " | " + string.Join(" / ", f.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)));
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    static void Touche(Avalonia.Interactivity.Interactive cible, Key k) => cible.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = k });
+
+    [AvaloniaFact]
+    public void FenetreInstallePuisDesinstalle()
+    {
+        var f = Ouvrir("--charge=" + Charge, "--racine-simulation=" + _racine);
+        Attendre(f, "Prêt à installer");
+        Touche(f, Key.Enter);
+        // Enter does nothing until the licence box is ticked.
+        Touche(f, Key.Enter);
+        Assert.DoesNotContain(f.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Préparation…");
+        Touche(f.GetVisualDescendants().OfType<CaseNm>().Single(), Key.Space);
+        Touche(f, Key.Enter);
+        Attendre(f, "Installation réussie");
+        Assert.True(File.Exists(Path.Combine(Dossier, "Exemple.exe")));
+        f.Close();
+
+        var d = Ouvrir("--desinstaller", "--depuis-temp", "--racine-simulation=" + _racine);
+        Attendre(d, "Désinstaller");
+        Touche(d, Key.Enter);
+        Attendre(d, "Désinstallation terminée");
+        Assert.False(Directory.Exists(Dossier));
+    }
 
     [Fact]
     public void InstallationPuisDesinstallationSilencieuses()
