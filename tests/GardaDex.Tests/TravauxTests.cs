@@ -1,15 +1,16 @@
-using GardaDex;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using GardaDex;
 using GardaDex.Moteur;
 using Xunit;
 
-[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(GardaDex.Tests.TravauxTests))]
+[assembly: AvaloniaTestApplication(typeof(GardaDex.Tests.TravauxTests))]
 
 namespace GardaDex.Tests;
 
@@ -31,7 +32,7 @@ public class TravauxTests : IDisposable
     public static AppBuilder BuildAvaloniaApp()
         => Program.BuildAvaloniaApp(Contexte.Charger(["--simulation"])).UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
-    // Opens the window as App does and pumps the dispatcher until the given text shows.
+    // Opens the window as App does; Attendre then pumps the dispatcher until the given text shows.
     static FenetreInstalleur Ouvrir(params string[] args)
     {
         var f = new FenetreInstalleur(Contexte.Charger(args), null);
@@ -39,16 +40,18 @@ public class TravauxTests : IDisposable
         return f;
     }
 
+    static IEnumerable<string?> Affiches(Window f) => f.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text);
+
     static void Attendre(Window f, string texte)
     {
-        for (var fin = DateTime.Now.AddSeconds(20); !f.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == texte); Thread.Sleep(10))
+        for (var fin = DateTime.Now.AddSeconds(20); !Affiches(f).Contains(texte); Thread.Sleep(10))
         {
-            Assert.True(DateTime.Now < fin, "absent : " + texte + " | " + string.Join(" / ", f.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)));
+            Assert.True(DateTime.Now < fin, "absent : " + texte + " | " + string.Join(" / ", Affiches(f)));
             Dispatcher.UIThread.RunJobs();
         }
     }
 
-    static void Touche(Avalonia.Interactivity.Interactive cible, Key k) => cible.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = k });
+    static void Touche(Interactive cible, Key k) => cible.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = k });
 
     [AvaloniaFact]
     public void FenetreInstallePuisDesinstalle()
@@ -58,7 +61,7 @@ public class TravauxTests : IDisposable
         Touche(f, Key.Enter);
         // Enter does nothing until the licence box is ticked.
         Touche(f, Key.Enter);
-        Assert.DoesNotContain(f.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Préparation…");
+        Assert.DoesNotContain("Préparation…", Affiches(f));
         Touche(f.GetVisualDescendants().OfType<CaseNm>().Single(), Key.Space);
         Touche(f, Key.Enter);
         Attendre(f, "Installation réussie");
