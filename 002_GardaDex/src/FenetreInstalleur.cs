@@ -529,7 +529,7 @@ public sealed class FenetreInstalleur : Window
 
         // Dossier d'installation : le chemin est saisissable (validé à l'appui sur Valider)
         _zone.Children.Add(GarneDex.Pos(_t.Texte(Textes.T("Dossier d'installation"), 12, FontWeight.SemiBold, _t.Fonce), 54, 126));
-        // The initial Text is set before TextChanged is subscribed, so opening the page does not
+        // The initial Text is set before TextChanging is subscribed, so opening the page does not
         // clear _dossierParDefaut.
         var dossier = new TextBox
         {
@@ -546,8 +546,9 @@ public sealed class FenetreInstalleur : Window
         };
         dossier.VerticalContentAlignment = VerticalAlignment.Center;
         // Any text change clears the default-folder flag, including assignments made in code, such
-        // as after the folder picker.
-        dossier.TextChanged += (_, _) => _dossierParDefaut = false;
+        // as after the folder picker. TextChanging is raised during the change itself (TextChanged
+        // is posted and would arrive after the flag was read or reset).
+        dossier.TextChanging += (_, _) => _dossierParDefaut = false;
         _zone.Children.Add(GarneDex.Pos(dossier, 54, 144));
         // Browse starts in the parent of the current folder and passes the picked local path
         // through DossierChoisi before showing it. Cancelling the picker leaves the field
@@ -610,14 +611,18 @@ public sealed class FenetreInstalleur : Window
         if (portee)
             ajouter(Textes.T("Installer pour tous les utilisateurs (administrateur)"), a.Portee == Portee.Machine, v =>
             {
+                // A folder typed or picked by the user is kept: it becomes the analysis folder,
+                // which ChangerPortee then leaves in place and the rebuilt page shows again.
+                var defaut = _dossierParDefaut;
+                if (!defaut && !string.IsNullOrWhiteSpace(dossier.Text)) a.Dossier = _inst!.DossierChoisi(dossier.Text);
                 // ChangerPortee updates the analysis scope and may move the folder, depending on
                 // whether it is still the default. The field is then reloaded from a.Dossier.
-                _inst!.ChangerPortee(a, v ? Portee.Machine : Portee.Utilisateur, _dossierParDefaut);
+                _inst!.ChangerPortee(a, v ? Portee.Machine : Portee.Utilisateur, defaut);
                 _opt.Portee = v ? "machine" : "utilisateur";
                 dossier.Text = a.Dossier;
-                // Reset after assigning Text, because that assignment fires TextChanged and clears
-                // the flag. The folder therefore keeps following later scope changes.
-                _dossierParDefaut = true; // le dossier suit la portée choisie
+                // Put back after assigning Text, because that assignment raises TextChanging and
+                // clears the flag. A default folder therefore keeps following later scope changes.
+                _dossierParDefaut = defaut; // le dossier suit la portée choisie tant qu'il n'est pas choisi à la main
                 // With a configured service, the page is rebuilt so ServicePropose and the service
                 // default are evaluated again for the new scope. The rebuild is posted so it runs
                 // after this Change handler returns.
@@ -642,8 +647,8 @@ public sealed class FenetreInstalleur : Window
         }, hauteur: lignes > 4 ? 32 : 36);
         // The button sits 4 or 8 px below the last check box, but never above y = 318.
         _zone.Children.Add(GarneDex.Pos(valider, 54, Math.Max(y + (lignes > 4 ? 4 : 8), 318)));
-        // Escape returns to the welcome page without applying the typed folder. Check-box choices
-        // were already written to _opt.
+        // Escape returns to the welcome page without applying a folder typed since the last scope
+        // change. Check-box choices were already written to _opt.
         _actionAnnuler = PageAccueil;
     }
 

@@ -75,6 +75,58 @@ public class TravauxTests : IDisposable
         Assert.False(Directory.Exists(Dossier));
     }
 
+    // Welcome page, then the options page; the scope box and the folder field are found again
+    // after each tick, since the page is rebuilt for the sample's service.
+    static FenetreInstalleur Options(params string[] args)
+    {
+        var f = Ouvrir(args);
+        Attendre(f, "Prêt à installer");
+        Touche(f.GetVisualDescendants().OfType<LienNm>().Single(), Key.Enter);
+        Attendre(f, "Valider");
+        Dispatcher.UIThread.RunJobs();  // events the page posted run, as they would on screen
+        return f;
+    }
+
+    // Ticks or unticks "for all users" and returns the folder the field then shows.
+    static string? BasculerPortee(Window f)
+    {
+        Touche(f.GetVisualDescendants().OfType<CaseNm>().Single(c => c.GetVisualDescendants().OfType<TextBlock>()
+            .Any(t => t.Text == "Installer pour tous les utilisateurs (administrateur)")), Key.Space);
+        Dispatcher.UIThread.RunJobs();
+        return Champ(f).Text;
+    }
+
+    static TextBox Champ(Window f) => f.GetVisualDescendants().OfType<TextBox>().Single();
+
+    [AvaloniaFact]
+    public void FenetreLeDossierSuitLaPortee()
+    {
+        string[] args = ["--charge=" + Charge, "--racine-simulation=" + _racine, "--simulation-admin"];
+        var machine = Path.Combine(_racine, "Program Files", "PelsaVel", "Exemple NM");
+
+        // A folder the user typed is kept across a scope change.
+        var f = Options(args);
+        var saisi = Path.Combine(_racine, "Ailleurs");
+        Champ(f).Text = saisi;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(saisi, BasculerPortee(f));
+        f.Close();
+
+        // The default folder follows each tick and untick of the scope box.
+        f = Options(args);
+        Assert.Equal(machine, BasculerPortee(f));
+        Assert.Equal(Dossier, BasculerPortee(f));
+        Assert.Equal(machine, BasculerPortee(f));
+        Touche(f, Key.Enter);
+        Attendre(f, "Prêt à installer");
+        Touche(f, Key.Enter);
+        Touche(f.GetVisualDescendants().OfType<CaseNm>().Single(), Key.Space);
+        Touche(f, Key.Enter);
+        Attendre(f, "Installation réussie");
+        Assert.True(File.Exists(Path.Combine(machine, "Exemple.exe")));
+        Assert.False(Directory.Exists(Dossier));
+    }
+
     [Fact]
     public void InstallationPuisDesinstallationSilencieuses()
     {
