@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -190,5 +191,25 @@ public class TravauxTests : IDisposable
         Assert.Equal("Installation complete", Textes.Traduire("en", "Installation terminée"));
         Assert.Equal("Version 1.2", Textes.Traduire("en", "Version {0}", "1.2"));
         Assert.Equal("Installation terminée", Textes.Traduire("fr", "Installation terminée"));
+    }
+
+    [Fact]
+    public void ChaqueTexteDesSourcesEstTraduitDansChaqueLangue()
+    {
+        const string litteral = @"""((?:[^""\\]|\\.)*)""";
+        var appel = new Regex(@"\b(?:T|Traduire)\((?:\w+,\s*)?(" + litteral + @"(?:\s*\+\s*" + litteral + ")*)");
+        var textes = new[] { "001_GardaDexMoteur", "002_GardaDex" }
+            .SelectMany(p => Directory.EnumerateFiles(Path.Combine(Depot, p, "src"), "*.cs", SearchOption.AllDirectories))
+            .SelectMany(f => appel.Matches(File.ReadAllText(f)))
+            .Select(m => Regex.Unescape(string.Concat(Regex.Matches(m.Groups[1].Value, litteral).Select(l => l.Groups[1].Value))))
+            .Distinct().ToList();
+        Assert.True(textes.Count > 90, textes.Count + " textes");
+        static string Marques(string t) => string.Join(" ", Regex.Matches(t, @"\{\d+\}").Select(x => x.Value).Order());
+        foreach (var fr in textes)
+        {
+            Assert.True(TextesCatalogue.Textes.TryGetValue(fr, out var t), "absent du catalogue : " + fr);
+            foreach (var (langue, texte) in new[] { ("en", t.En), ("de", t.De), ("es", t.Es), ("it", t.It) })
+                Assert.True(texte.Length > 0 && Marques(texte) == Marques(fr), $"{langue} : « {fr} » → « {texte} »");
+        }
     }
 }
