@@ -50,8 +50,9 @@ public class TravauxTests : IDisposable
         foreach (var f in Directory.GetFiles(Path.Combine(Depot, "exemple")))
             File.Copy(f, Path.Combine(d, Path.GetFileName(f)), true);
         var json = File.ReadAllText(Path.Combine(d, "produit.json"));
-        Assert.NotEqual(json, changer(json));
-        File.WriteAllText(Path.Combine(d, "produit.json"), changer(json));
+        var change = changer(json);
+        Assert.NotEqual(json, change);
+        File.WriteAllText(Path.Combine(d, "produit.json"), change);
         return "--produit=" + d;
     }
 
@@ -135,7 +136,6 @@ public class TravauxTests : IDisposable
     public void FenetreLeDossierSuitLaPortee()
     {
         string[] args = ["--charge=" + Charge, "--racine-simulation=" + _racine, "--simulation-admin"];
-        var machine = Path.Combine(_racine, "Program Files", "PelsaVel", "Exemple NM");
 
         // A folder the user typed is kept across a scope change.
         var f = Options(args);
@@ -147,16 +147,16 @@ public class TravauxTests : IDisposable
 
         // The default folder follows each tick and untick of the scope box.
         f = Options(args);
-        Assert.Equal(machine, BasculerPortee(f));
+        Assert.Equal(DossierMachine, BasculerPortee(f));
         Assert.Equal(Dossier, BasculerPortee(f));
-        Assert.Equal(machine, BasculerPortee(f));
+        Assert.Equal(DossierMachine, BasculerPortee(f));
         Touche(f, Key.Enter);
         Attendre(f, "Prêt à installer");
         Touche(f, Key.Enter);
         Touche(f.GetVisualDescendants().OfType<CaseNm>().Single(), Key.Space);
         Touche(f, Key.Enter);
         Attendre(f, "Installation réussie");
-        Assert.True(File.Exists(Path.Combine(machine, "Exemple.exe")));
+        Assert.True(File.Exists(Path.Combine(DossierMachine, "Exemple.exe")));
         Assert.False(Directory.Exists(Dossier));
     }
 
@@ -225,7 +225,7 @@ public class TravauxTests : IDisposable
     public void InstallationMachineAvecService()
     {
         Assert.Equal(0, Lancer("/S", "--tous-les-utilisateurs", "--simulation-admin", "--charge=" + Charge));
-        var dossier = Path.Combine(_racine, "Program Files", "PelsaVel", "Exemple NM");
+        var dossier = DossierMachine;
         var m = ManifesteInstallation.Lire(dossier)!;
         Assert.Equal("ExempleNM", m.Service!.Nom);
         Assert.True(File.Exists(Path.Combine(dossier, "nm-service.exe")));
