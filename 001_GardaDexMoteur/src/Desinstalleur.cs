@@ -235,7 +235,11 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
         foreach (var d in _cfg.SupprimerALaDesinstallation.Select(c2.Developper))
         {
             if (EstProtege(d, protegees)) { _j.Ecrire("Conservé (donnée protégée) : " + d); continue; }
-            if (File.Exists(d)) { File.Delete(d); _j.Ecrire("Supprimé : " + d); }
+            // As in the file loop above, a file that cannot be deleted is only logged.
+            if (File.Exists(d))
+                try { File.SetAttributes(d, FileAttributes.Normal); File.Delete(d); _j.Ecrire("Supprimé : " + d); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                { _j.Ecrire($"Avertissement : {d} non supprimé ({ex.Message})"); }
         }
         // User data is removed only when the options do not ask to keep it.
         if (!o.ConserverDonnees)
@@ -256,7 +260,10 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
                             ? "Données supprimées : " + d
                             : "Avertissement : données non supprimées entièrement : " + d);
                 }
-                else if (File.Exists(d)) File.Delete(d);
+                else if (File.Exists(d))
+                    try { File.SetAttributes(d, FileAttributes.Normal); File.Delete(d); }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                    { _j.Ecrire($"Avertissement : {d} non supprimé ({ex.Message})"); }
             }
         // Every protected pattern is logged, whether or not anything matched it.
         foreach (var d in protegees) _j.Ecrire("Donnée protégée, jamais supprimée : " + d);
@@ -480,7 +487,8 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
     private bool DossierSur(string dossier, ManifesteInstallation m)
     {
         var d = Path.GetFullPath(dossier).TrimEnd(Path.DirectorySeparatorChar);
-        if (DossierConnuOuRacine(d)) return false;
+        // Given untrimmed: a trimmed "C:" would resolve against the current folder.
+        if (DossierConnuOuRacine(dossier)) return false;
         // Any one trace is enough: the manifest file, the configured executable, or a manifest
         // listing files.
         return File.Exists(Path.Combine(d, "nm-installation.json")) ||
