@@ -84,9 +84,9 @@ public sealed class FenetreInstalleur : Window
     /// </summary>
     private readonly OptionsInstallation _opt;
     /// <summary>
-    /// _occupe is true while the engine runs, and it blocks Quitter, Escape and every Closing
-    /// request. _dossierParDefaut stays true until the folder text changes, and it is passed to
-    /// ChangerPortee.
+    /// _occupe is true while the engine runs, and it blocks Quitter, Escape (but for a page's cancel
+    /// action) and every Closing request. _dossierParDefaut stays true until the folder text
+    /// changes, and it is passed to ChangerPortee.
     /// </summary>
     private bool _occupe, _dossierParDefaut = true;
     /// <summary>
@@ -221,10 +221,11 @@ public sealed class FenetreInstalleur : Window
         {
             // Ignore keys already consumed by a focused control.
             if (e.Handled) return;
-            // Escape runs the page's cancel action, or Quitter when the page set none, and is
-            // ignored while busy. Enter runs the main action only when focus is not on a button,
-            // text box or link, since those handle Enter themselves.
-            if (e.Key == Key.Escape && !_occupe) { e.Handled = true; (_actionAnnuler ?? Quitter)(); }
+            // Escape runs the page's cancel action, or Quitter when the page set none. While busy
+            // it runs only a cancel action, which the engine's closing page sets. Enter runs the
+            // main action only when focus is not on a button, text box or link, since those handle
+            // Enter themselves.
+            if (e.Key == Key.Escape && (!_occupe || _actionAnnuler is not null)) { e.Handled = true; (_actionAnnuler ?? Quitter)(); }
             else if (e.Key == Key.Enter && _actionPrincipale is not null
                      && FocusManager?.GetFocusedElement() is not (DrabeNex or TextBox or LienNm))
             { e.Handled = true; _actionPrincipale(); }
@@ -263,8 +264,11 @@ public sealed class FenetreInstalleur : Window
             img.Effect = new DropShadowEffect { OffsetX = 0, OffsetY = dy * s, BlurRadius = Math.Max(0, (d - 0.5) / 0.57735), Color = c };
         }
         Appliquer();
-        ScalingChanged += (_, _) => Appliquer();
-        Opened += (_, _) => Appliquer();
+        EventHandler maj = (_, _) => Appliquer();
+        ScalingChanged += maj;
+        Opened += maj;
+        // An image of a page goes with the page, and its handlers with it.
+        img.DetachedFromVisualTree += (_, _) => { ScalingChanged -= maj; Opened -= maj; };
     }
 
     /// <summary>
@@ -317,6 +321,7 @@ public sealed class FenetreInstalleur : Window
         // and success pages pass 1 to fill it.
         Barre(barre);
         _etape.Text = etape;
+        _etape.Foreground = GarneDex.B(_t.Etape, 1);  // clears a red left by the previous page
         // fermable = false hides the close button. It is used by the progress page, where quitting
         // is blocked anyway.
         _fermer.IsVisible = fermable;
@@ -930,13 +935,13 @@ public sealed class FenetreInstalleur : Window
         var fermeture = new TaskCompletionSource<bool>();
         Dispatcher.UIThread.Post(() =>
         {
-            // Busy is cleared so the closing page's cancel button and Escape work. Continuing sets
-            // it again and restores the progress page.
-            _occupe = false;
+            // Busy stays set, so the close button and every close request are refused while the
+            // engine waits; the page's cancel button and Escape answer it. Continuing restores the
+            // progress page.
             PageFermeture(ouverts, () =>
             {
                 _occupe = true;
-                PageProgression(Textes.T("Installation"));
+                PageProgression(_libelleProgression);
                 fermeture.TrySetResult(true);
             }, () =>
             {
@@ -1167,7 +1172,7 @@ public sealed class FenetreInstalleur : Window
             else
             {
                 RenderOptions.SetTextRenderingMode(_racine, TextRenderingMode.Antialias);  // net, indépendant du rendu sous-pixel
-                var bmp = new RenderTargetBitmap(new PixelSize(760 * 2, 460 * 2), new Avalonia.Vector(192, 192));
+                using var bmp = new RenderTargetBitmap(new PixelSize(760 * 2, 460 * 2), new Avalonia.Vector(192, 192));
                 bmp.Render(_racine);
                 bmp.Save(chemin);
             }
