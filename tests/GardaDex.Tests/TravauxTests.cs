@@ -160,6 +160,29 @@ public class TravauxTests : IDisposable
         Assert.False(Directory.Exists(Dossier));
     }
 
+    [AvaloniaFact]
+    public void FenetreAttendLaReponseDuMoteurPourFermer()
+    {
+        // The service's program still runs once the service is stopped: the engine asks, mid-update,
+        // to close it (after waiting 10 s for it to end).
+        Assert.Equal(0, Lancer("/S", "--tous-les-utilisateurs", "--simulation-admin", "--charge=" + Charge));
+        File.WriteAllText(Path.Combine(_racine, "processus.json"), $"[\"{Path.Combine(DossierMachine, "nm-service.exe")}\"]");
+        var f = Ouvrir("--charge=" + Charge, "--racine-simulation=" + _racine, "--simulation-admin");
+        Attendre(f, "Prêt à installer");
+        Touche(f, Key.Enter);
+        Attendre(f, "Exemple NM est ouvert");
+        // The close button and a close request leave the window open while the engine waits.
+        var x = f.GetVisualDescendants().OfType<BoutonFenetre>().Last().TranslatePoint(new Point(14, 14), f)!.Value;
+        f.MouseDown(x, MouseButton.Left);
+        f.MouseUp(x, MouseButton.Left);
+        f.Close();
+        Assert.True(f.IsVisible);
+        // Escape answers it: the update stops, and the service runs again.
+        Touche(f, Key.Escape);
+        Attendre(f, "Prêt à installer");
+        Assert.Equal(EtatService.Execution, new ServicesSimules(_racine).Etat("ExempleNM"));
+    }
+
     [Fact]
     public void InstallationPuisDesinstallationSilencieuses()
     {
@@ -183,6 +206,10 @@ public class TravauxTests : IDisposable
         Assert.True(File.Exists(donnees));
         Assert.Equal(1, Lancer("/S", "--desinstaller", "--depuis-temp"));
         Assert.Contains("Exemple NM n'est pas installé.", Journal);
+        // An entry whose folder is the drive root is refused before anything is read or deleted.
+        Registre.EcrireTexte(Ruche.Utilisateur, CleDesinstallation + "exemple-nm", "InstallLocation", "/");
+        Assert.Equal(1, Lancer("/S", "--desinstaller", "--depuis-temp"));
+        Assert.Contains("inattendu", Journal);
     }
 
     [Fact]
@@ -343,6 +370,27 @@ public class TravauxTests : IDisposable
         Assert.Equal(0, Lancer("/S", "--desinstaller", "--depuis-temp", "--simulation-admin", "--supprimer-donnees"));
         Assert.False(Directory.Exists(DossierMachine));
         Assert.False(File.Exists(donnees));
+    }
+
+    [Fact]
+    public void UnFichierQuiResisteNArretePasLeNettoyage()
+    {
+        // A file listed for deletion that cannot be deleted: immutable here, as a locked or
+        // read-only one is on Windows.
+        var produit = Produit(j => j.Replace("\"donnees\"", "\"supprimerALaDesinstallation\": [ \"{localappdata}/Exemple NM.log\" ],\n  \"donnees\""));
+        Assert.Equal(0, Lancer("/S", "--charge=" + Charge, produit));
+        var donnees = Donnees();
+        var fichier = Path.Combine(_racine, "Utilisateur", "AppData", "Local", "Exemple NM.log");
+        File.WriteAllText(fichier, "");
+        int chattr(string drapeau) { using var p = Process.Start("chattr", [drapeau, fichier])!; p.WaitForExit(); return p.ExitCode; }
+        Assert.Equal(0, chattr("+i"));
+        try
+        {
+            Assert.Equal(0, Lancer("/S", "--desinstaller", "--depuis-temp", "--supprimer-donnees", produit));
+            Assert.Contains(fichier + " non supprimé", Journal);
+            Assert.False(File.Exists(donnees));
+        }
+        finally { chattr("-i"); }
     }
 
     [Fact]
