@@ -235,11 +235,7 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
         foreach (var d in _cfg.SupprimerALaDesinstallation.Select(c2.Developper))
         {
             if (EstProtege(d, protegees)) { _j.Ecrire("Conservé (donnée protégée) : " + d); continue; }
-            // As in the file loop above, a file that cannot be deleted is only logged.
-            if (File.Exists(d))
-                try { File.SetAttributes(d, FileAttributes.Normal); File.Delete(d); _j.Ecrire("Supprimé : " + d); }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                { _j.Ecrire($"Avertissement : {d} non supprimé ({ex.Message})"); }
+            if (File.Exists(d) && SupprimerFichier(d)) _j.Ecrire("Supprimé : " + d);
         }
         // User data is removed only when the options do not ask to keep it.
         if (!o.ConserverDonnees)
@@ -260,10 +256,7 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
                             ? "Données supprimées : " + d
                             : "Avertissement : données non supprimées entièrement : " + d);
                 }
-                else if (File.Exists(d))
-                    try { File.SetAttributes(d, FileAttributes.Normal); File.Delete(d); }
-                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                    { _j.Ecrire($"Avertissement : {d} non supprimé ({ex.Message})"); }
+                else if (File.Exists(d)) SupprimerFichier(d);
             }
         // Every protected pattern is logged, whether or not anything matched it.
         foreach (var d in protegees) _j.Ecrire("Donnée protégée, jamais supprimée : " + d);
@@ -541,6 +534,20 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
     private static bool Contient(string d, string motif) =>
         Sep(motif).StartsWith(Sep(d), StringComparison.OrdinalIgnoreCase) &&
         !string.Equals(Sep(motif), Sep(d), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Deletes a file, read-only included. As in the file loop of Desinstaller, a file that cannot
+    /// be deleted is only logged, and false is returned.
+    /// </summary>
+    private bool SupprimerFichier(string f)
+    {
+        try { File.SetAttributes(f, FileAttributes.Normal); File.Delete(f); return true; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _j.Ecrire($"Avertissement : {f} non supprimé ({ex.Message})");
+            return false;
+        }
+    }
 
     private void SupprimerSaufProtegees(string d, List<string> protegees)
     {

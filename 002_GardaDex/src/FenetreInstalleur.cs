@@ -940,7 +940,6 @@ public sealed class FenetreInstalleur : Window
             // progress page.
             PageFermeture(ouverts, () =>
             {
-                _occupe = true;
                 PageProgression(_libelleProgression);
                 fermeture.TrySetResult(true);
             }, () =>
