@@ -1,5 +1,5 @@
 // Stand-in for the tool that builds real installers, which is not part of this project.
-// It packs a folder into the payload format that 001_GardaDexMoteur/src/ChargeUtile.cs reads:
+// It packs a folder into the payload format that GardaDex.Moteur/src/ChargeUtile.cs reads:
 // a base (the uninstaller's bytes), a Brotli-compressed tar archive, its JSON index, and the
 // 48-byte "NMCHARGE" footer that locates them.
 // Usage: dotnet run stubs/Emballer.cs -- <folder> <produit.json> <output> [base file]

@@ -275,7 +275,7 @@ public class TravauxTests : IDisposable
     {
         const string litteral = @"""((?:[^""\\]|\\.)*)""";
         var appel = new Regex(@"\b(?:T|Traduire)\((?:\w+,\s*)?(" + litteral + @"(?:\s*\+\s*" + litteral + ")*)");
-        var textes = new[] { "001_GardaDexMoteur", "002_GardaDex" }
+        var textes = new[] { "GardaDex.Moteur", "GardaDex" }
             .SelectMany(p => Directory.EnumerateFiles(Path.Combine(Depot, p, "src"), "*.cs", SearchOption.AllDirectories))
             .SelectMany(f => appel.Matches(File.ReadAllText(f)))
             .Select(m => Regex.Unescape(string.Concat(Regex.Matches(m.Groups[1].Value, litteral).Select(l => l.Groups[1].Value))))
