@@ -25,13 +25,13 @@ public sealed class CaseNm : StackPanel
     /// Kept after construction because the Cochee setter reads its colours every time the state is
     /// repainted.
     /// </summary>
-    private readonly GarneDex _t;
+    private readonly CharteNm _t;
     private readonly Border _boite;
     private readonly Path _coche;
     private bool _cochee;
     public event Action<bool>? Change;
 
-    public CaseNm(GarneDex t, string texte, bool cochee, double taille = 13)
+    public CaseNm(CharteNm t, string texte, bool cochee, double taille = 13)
     {
         _t = t;
         Orientation = Orientation.Horizontal;
@@ -95,8 +95,8 @@ public sealed class CaseNm : StackPanel
             // The setter raises no Change, so assignments from code are silent and only Basculer
             // notifies listeners.
             _cochee = value;
-            _boite.Background = value ? new SolidColorBrush(_t.P) : GarneDex.B(Colors.White, 0.9);
-            _boite.BorderBrush = value ? new SolidColorBrush(_t.P) : GarneDex.B(_t.Meta, 0.45);
+            _boite.Background = value ? new SolidColorBrush(_t.P) : CharteNm.B(Colors.White, 0.9);
+            _boite.BorderBrush = value ? new SolidColorBrush(_t.P) : CharteNm.B(_t.Meta, 0.45);
             _coche.IsVisible = value;
         }
     }
@@ -115,10 +115,10 @@ public sealed class LienNm : TextBlock
 {
     public event Action? Clic;
 
-    public LienNm(GarneDex t, string texte, double taille = 13)
+    public LienNm(CharteNm t, string texte, double taille = 13)
     {
         Text = texte;
-        FontFamily = GarneDex.Famille;
+        FontFamily = CharteNm.Famille;
         FontSize = taille;
         FontWeight = FontWeight.SemiBold;
         Foreground = new SolidColorBrush(t.Slogan);
@@ -139,7 +139,7 @@ public sealed class BoutonFenetre : Border
 {
     public event Action? Clic;
 
-    public BoutonFenetre(GarneDex t, string geometrie, string infobulle)
+    public BoutonFenetre(CharteNm t, string geometrie, string infobulle)
     {
         Width = 28;
         Height = 28;
@@ -150,14 +150,14 @@ public sealed class BoutonFenetre : Border
         var p = new Path
         {
             Data = Geometry.Parse(geometrie),
-            Stroke = GarneDex.B(t.Fonce, 0.72),
+            Stroke = CharteNm.B(t.Fonce, 0.72),
             StrokeThickness = 1.4,
             StrokeLineCap = PenLineCap.Round,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
         Child = p;
-        PointerEntered += (_, _) => Background = GarneDex.B(t.Fonce, 0.08);
+        PointerEntered += (_, _) => Background = CharteNm.B(t.Fonce, 0.08);
         PointerExited += (_, _) => Background = Brushes.Transparent;
         PointerPressed += (_, e) => e.Handled = true; // ne pas glisser la fenêtre depuis un bouton
         // The press was already marked handled above, but the release is still raised on this

@@ -53,7 +53,7 @@ public sealed class FenetreInstalleur : Window
 
     private readonly Contexte _ctx;
     private readonly ConfigProduit _cfg;
-    private readonly GarneDex _t;
+    private readonly CharteNm _t;
     private readonly IClassicDesktopStyleApplicationLifetime? _vie;
     /// <summary>
     /// _racine holds every layer. _entete is the logo, title and slogan layer that each page shows
@@ -119,7 +119,7 @@ public sealed class FenetreInstalleur : Window
         _ctx = ctx;
         _cfg = ctx.Config;
         _vie = vie;
-        _t = new GarneDex(_cfg.Couleurs);
+        _t = new CharteNm(_cfg.Couleurs);
         _opt = ctx.Args.Options;
         // The title is chosen by mode and localised through Textes.T, with the product name
         // substituted for {0}.
@@ -132,7 +132,7 @@ public sealed class FenetreInstalleur : Window
         SystemDecorations = SystemDecorations.None;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = new SolidColorBrush(_t.Fond);
-        FontFamily = GarneDex.Famille;
+        FontFamily = CharteNm.Famille;
         // The icon is optional. The logo and background bytes are decoded unconditionally, so
         // ctx.Logo and ctx.Fond must hold valid image data.
         if (ctx.Icone is not null)
@@ -154,14 +154,14 @@ public sealed class FenetreInstalleur : Window
         RenderOptions.SetBitmapInterpolationMode(vignette, BitmapInterpolationMode.HighQuality);
         // Header logo shadow: 14 px down, blur 26, primary colour at 35 % alpha, recomputed for
         // the display scaling by Ombre.
-        Ombre(vignette, 14, 26, GarneDex.Alpha(_t.P, 0.35));
-        _entete.Children.Add(GarneDex.Pos(vignette, 54, 64));
-        _entete.Children.Add(GarneDex.Pos(Titre(46), 54, 182));
+        Ombre(vignette, 14, 26, CharteNm.Alpha(_t.P, 0.35));
+        _entete.Children.Add(CharteNm.Pos(vignette, 54, 64));
+        _entete.Children.Add(CharteNm.Pos(Titre(46), 54, 182));
         // The slogan is upper-cased with French culture rules whatever the current UI culture,
         // then spaced out by 2.86 px per letter.
         var slogan = _t.Texte(ctx.Slogan.ToUpper(CultureInfo.GetCultureInfo("fr-FR")), 13, FontWeight.SemiBold, _t.Slogan);
         slogan.LetterSpacing = 2.86;
-        _entete.Children.Add(GarneDex.Pos(slogan, 54, 242));
+        _entete.Children.Add(CharteNm.Pos(slogan, 54, 242));
         _racine.Children.Add(_entete);
 
         _zone = new() { Width = 760, Height = 460 };
@@ -171,17 +171,17 @@ public sealed class FenetreInstalleur : Window
         _metaG = _t.Texte("", 13, FontWeight.Normal, _t.Meta);
         // Meta row at y = 370. The left text sits at x = 54, and the dot-plus-text group is
         // anchored 54 px from the right edge.
-        _racine.Children.Add(GarneDex.Pos(_metaG, 54, 370));
+        _racine.Children.Add(CharteNm.Pos(_metaG, 54, 370));
         _pastille = new() { Width = 8, Height = 8, CornerRadius = new CornerRadius(4), VerticalAlignment = VerticalAlignment.Center };
         _metaD = _t.Texte("", 13, FontWeight.Normal, _t.Meta);
         _metaDroite = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         _metaDroite.Children.Add(_pastille);
         _metaDroite.Children.Add(_metaD);
-        _racine.Children.Add(GarneDex.Pos(_metaDroite, droite: 54, haut: 370));
+        _racine.Children.Add(CharteNm.Pos(_metaDroite, droite: 54, haut: 370));
 
         // The rail is 652 px wide, which is 760 minus a 54-px margin on each side. Barre scales
         // fractions against the same 652.
-        _rail = new() { Width = 652, Height = 4, CornerRadius = new CornerRadius(2), Background = GarneDex.B(_t.Ombre, 0.12), ClipToBounds = true };
+        _rail = new() { Width = 652, Height = 4, CornerRadius = new CornerRadius(2), Background = CharteNm.B(_t.Ombre, 0.12), ClipToBounds = true };
         // The fill starts at width 0 and animates every width change over 500 ms with sine easing,
         // so progress updates glide instead of jumping.
         _barre = new() { Height = 4, Width = 0, CornerRadius = new CornerRadius(2), HorizontalAlignment = HorizontalAlignment.Left,
@@ -190,16 +190,16 @@ public sealed class FenetreInstalleur : Window
             Transitions = new Transitions { new DoubleTransition { Property = WidthProperty, Duration = TimeSpan.FromMilliseconds(500), Easing = new SineEaseInOut() } }
         };
         _rail.Child = _barre;
-        _racine.Children.Add(GarneDex.Pos(_rail, 54, 400));
+        _racine.Children.Add(CharteNm.Pos(_rail, 54, 400));
 
         _etape = _t.Texte("", 12, FontWeight.Normal, _t.Etape);
         // The step text is capped at 330 px with an ellipsis so it cannot run into the
         // right-anchored footer on the same line.
         _etape.MaxWidth = 330;
         _etape.TextTrimming = TextTrimming.CharacterEllipsis;
-        _racine.Children.Add(GarneDex.Pos(_etape, 54, 415));
+        _racine.Children.Add(CharteNm.Pos(_etape, 54, 415));
         _pied = _t.Texte(Textes.Copyright, 11.5, FontWeight.Normal, _t.Pied, 0.85);
-        _racine.Children.Add(GarneDex.Pos(_pied, null, 416, 54));
+        _racine.Children.Add(CharteNm.Pos(_pied, null, 416, 54));
 
         // The minimise and close buttons sit 48 px and 16 px from the right edge. Close goes
         // through Quitter, so it does nothing while _occupe is set.
@@ -207,8 +207,8 @@ public sealed class FenetreInstalleur : Window
         mini.Clic += () => WindowState = WindowState.Minimized;
         _fermer = new BoutonFenetre(_t, "M0 0 L10 10 M10 0 L0 10", Textes.T("Fermer"));
         _fermer.Clic += Quitter;
-        _racine.Children.Add(GarneDex.Pos(mini, null, 14, 48));
-        _racine.Children.Add(GarneDex.Pos(_fermer, null, 14, 16));
+        _racine.Children.Add(CharteNm.Pos(mini, null, 14, 48));
+        _racine.Children.Add(CharteNm.Pos(_fermer, null, 14, 16));
 
         // Interactions
         _racine.PointerPressed += (_, e) =>
@@ -227,7 +227,7 @@ public sealed class FenetreInstalleur : Window
             // Enter themselves.
             if (e.Key == Key.Escape && (!_occupe || _actionAnnuler is not null)) { e.Handled = true; (_actionAnnuler ?? Quitter)(); }
             else if (e.Key == Key.Enter && _actionPrincipale is not null
-                     && FocusManager?.GetFocusedElement() is not (DrabeNex or TextBox or LienNm))
+                     && FocusManager?.GetFocusedElement() is not (BoutonNm or TextBox or LienNm))
             { e.Handled = true; _actionPrincipale(); }
         };
         // Cancel every close request, including system ones, while the engine is working.
@@ -275,11 +275,11 @@ public sealed class FenetreInstalleur : Window
     /// Static and parameterised by theme so it can be built without a window instance. It places
     /// the vector brand mark at (54, 22) and gives it an accessible name for screen readers.
     /// </summary>
-    public static Control Signature(GarneDex t)
+    public static Control Signature(CharteNm t)
     {
-        var marque = new GalriVia { Width = 77.45, Height = 16, Encre = GarneDex.B(t.Fonce, 0.82) };
+        var marque = new MarqueNm { Width = 77.45, Height = 16, Encre = CharteNm.B(t.Fonce, 0.82) };
         AutomationProperties.SetName(marque, "PelsaVel");
-        return GarneDex.Pos(marque, 54, 22);
+        return CharteNm.Pos(marque, 54, 22);
     }
 
     /// <summary>
@@ -288,7 +288,7 @@ public sealed class FenetreInstalleur : Window
     /// the size, so 46 gives −1.38.
     /// </summary>
     private TextBlock Titre(double taille)
-        => new() { FontFamily = GarneDex.Famille, FontSize = taille, FontWeight = FontWeight.ExtraBold, LetterSpacing = -0.03 * taille,
+        => new() { FontFamily = CharteNm.Famille, FontSize = taille, FontWeight = FontWeight.ExtraBold, LetterSpacing = -0.03 * taille,
             Inlines = !_cfg.NmALaFin
                 ? [new Run("NM") { Foreground = new SolidColorBrush(_t.Titre) }, new Run(" " + _cfg.NomSansNm) { Foreground = new SolidColorBrush(_t.Fonce) }]
                 : [new Run(_cfg.NomSansNm + " ") { Foreground = new SolidColorBrush(_t.Fonce) }, new Run("NM") { Foreground = new SolidColorBrush(_t.Titre) }] };
@@ -321,7 +321,7 @@ public sealed class FenetreInstalleur : Window
         // and success pages pass 1 to fill it.
         Barre(barre);
         _etape.Text = etape;
-        _etape.Foreground = GarneDex.B(_t.Etape, 1);  // clears a red left by the previous page
+        _etape.Foreground = CharteNm.B(_t.Etape, 1);  // clears a red left by the previous page
         // fermable = false hides the close button. It is used by the progress page, where quitting
         // is blocked anyway.
         _fermer.IsVisible = fermable;
@@ -364,7 +364,7 @@ public sealed class FenetreInstalleur : Window
     {
         var s = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         foreach (var x in c) s.Children.Add(x);
-        _zone.Children.Add(GarneDex.Pos(s, 54, 282));
+        _zone.Children.Add(CharteNm.Pos(s, 54, 282));
         return s;
     }
 
@@ -372,9 +372,9 @@ public sealed class FenetreInstalleur : Window
     /// Creates a themed button. Thanks to ??=, only the first principal button created since the
     /// last Page call becomes the Enter action, and later ones do not replace it.
     /// </summary>
-    private DrabeNex Bouton(string texte, Action action, bool principal = true, double hauteur = 40)
+    private BoutonNm Bouton(string texte, Action action, bool principal = true, double hauteur = 40)
     {
-        var b = new DrabeNex(_t, texte, principal, hauteur);
+        var b = new BoutonNm(_t, texte, principal, hauteur);
         b.Clic += action;
         if (principal) _actionPrincipale ??= action;
         return b;
@@ -392,7 +392,7 @@ public sealed class FenetreInstalleur : Window
         t.TextTrimming = TextTrimming.CharacterEllipsis;
         t.Width = largeur;
         t.LineHeight = 16;
-        _zone.Children.Add(GarneDex.Pos(t, 54, 334));
+        _zone.Children.Add(CharteNm.Pos(t, 54, 334));
         return t;
     }
 
@@ -526,26 +526,26 @@ public sealed class FenetreInstalleur : Window
 
         // En-tête : logo du produit, titre et version
         var logo = new Avalonia.Controls.Image { Source = _logo, Width = 44, Height = 44 };
-        Ombre(logo, 8, 16, GarneDex.Alpha(_t.P, 0.3));
+        Ombre(logo, 8, 16, CharteNm.Alpha(_t.P, 0.3));
         RenderOptions.SetBitmapInterpolationMode(logo, BitmapInterpolationMode.HighQuality);
-        _zone.Children.Add(GarneDex.Pos(logo, 54, 62));
-        _zone.Children.Add(GarneDex.Pos(_t.Texte(Textes.T("Options d'installation"), 22, FontWeight.ExtraBold, _t.Fonce), 112, 62));
-        _zone.Children.Add(GarneDex.Pos(_t.Texte(_cfg.Nom + " " + _cfg.Version, 12.5, FontWeight.Normal, _t.Meta), 112, 92));
+        _zone.Children.Add(CharteNm.Pos(logo, 54, 62));
+        _zone.Children.Add(CharteNm.Pos(_t.Texte(Textes.T("Options d'installation"), 22, FontWeight.ExtraBold, _t.Fonce), 112, 62));
+        _zone.Children.Add(CharteNm.Pos(_t.Texte(_cfg.Nom + " " + _cfg.Version, 12.5, FontWeight.Normal, _t.Meta), 112, 92));
 
         // Dossier d'installation : le chemin est saisissable (validé à l'appui sur Valider)
-        _zone.Children.Add(GarneDex.Pos(_t.Texte(Textes.T("Dossier d'installation"), 12, FontWeight.SemiBold, _t.Fonce), 54, 126));
+        _zone.Children.Add(CharteNm.Pos(_t.Texte(Textes.T("Dossier d'installation"), 12, FontWeight.SemiBold, _t.Fonce), 54, 126));
         // The initial Text is set before TextChanging is subscribed, so opening the page does not
         // clear _dossierParDefaut.
         var dossier = new TextBox
         {
             Text = a.Dossier,
             Width = 268, Height = 32,
-            FontFamily = GarneDex.Famille,
+            FontFamily = CharteNm.Famille,
             FontSize = 12.5,
             Padding = new Thickness(10, 7),
             CornerRadius = new CornerRadius(7),
-            Background = GarneDex.B(Colors.White, 0.92),
-            BorderBrush = GarneDex.B(_t.P, 0.35),
+            Background = CharteNm.B(Colors.White, 0.92),
+            BorderBrush = CharteNm.B(_t.P, 0.35),
             Foreground = new SolidColorBrush(_t.Fonce),
             IsReadOnly = a.DossierImpose
         };
@@ -554,7 +554,7 @@ public sealed class FenetreInstalleur : Window
         // as after the folder picker. TextChanging is raised during the change itself (TextChanged
         // is posted and would arrive after the flag was read or reset).
         dossier.TextChanging += (_, _) => _dossierParDefaut = false;
-        _zone.Children.Add(GarneDex.Pos(dossier, 54, 144));
+        _zone.Children.Add(CharteNm.Pos(dossier, 54, 144));
         // Browse starts in the parent of the current folder and passes the picked local path
         // through DossierChoisi before showing it. Cancelling the picker leaves the field
         // unchanged.
@@ -573,9 +573,9 @@ public sealed class FenetreInstalleur : Window
         // When the folder is imposed, the field is read-only, browsing is disabled, and a note
         // below explains why.
         parcourir.IsEnabled = !a.DossierImpose;
-        _zone.Children.Add(GarneDex.Pos(parcourir, 330, 144));
+        _zone.Children.Add(CharteNm.Pos(parcourir, 330, 144));
         if (a.DossierImpose)
-            _zone.Children.Add(GarneDex.Pos(_t.Texte(a.ChangementPortee ? Textes.T("Installation actuelle (utilisateur courant) retirée, données conservées") : Textes.T("Mise à jour : dossier de l'installation existante"), 11.5, FontWeight.Normal, _t.Meta), 54, 180));
+            _zone.Children.Add(CharteNm.Pos(_t.Texte(a.ChangementPortee ? Textes.T("Installation actuelle (utilisateur courant) retirée, données conservées") : Textes.T("Mise à jour : dossier de l'installation existante"), 11.5, FontWeight.Normal, _t.Meta), 54, 180));
 
         // The scope check box is offered when the folder is free to choose or the scope can still
         // change.
@@ -594,7 +594,7 @@ public sealed class FenetreInstalleur : Window
         {
             var c = new CaseNm(_t, texte, val);
             c.Change += maj;
-            _zone.Children.Add(GarneDex.Pos(c, 54, y));
+            _zone.Children.Add(CharteNm.Pos(c, 54, y));
             y += pas;
             return c;
         }
@@ -651,7 +651,7 @@ public sealed class FenetreInstalleur : Window
             PageAccueil();
         }, hauteur: lignes > 4 ? 32 : 36);
         // The button sits 4 or 8 px below the last check box, but never above y = 318.
-        _zone.Children.Add(GarneDex.Pos(valider, 54, Math.Max(y + (lignes > 4 ? 4 : 8), 318)));
+        _zone.Children.Add(CharteNm.Pos(valider, 54, Math.Max(y + (lignes > 4 ? 4 : 8), 318)));
         // Escape returns to the welcome page without applying a folder typed since the last scope
         // change. Check-box choices were already written to _opt.
         _actionAnnuler = PageAccueil;
@@ -666,9 +666,9 @@ public sealed class FenetreInstalleur : Window
         var carte = new Border
         {
             Width = 652, Height = 284, CornerRadius = new CornerRadius(10),
-            Background = GarneDex.B(Colors.White, 0.97),
-            BorderBrush = GarneDex.B(_t.P, 0.32), BorderThickness = new Thickness(1),
-            BoxShadow = new BoxShadows(new BoxShadow { OffsetY = 20, Blur = 50, Color = GarneDex.Alpha(_t.Ombre, 0.18) })
+            Background = CharteNm.B(Colors.White, 0.97),
+            BorderBrush = CharteNm.B(_t.P, 0.32), BorderThickness = new Thickness(1),
+            BoxShadow = new BoxShadows(new BoxShadow { OffsetY = 20, Blur = 50, Color = CharteNm.Alpha(_t.Ombre, 0.18) })
         };
         // Grid rows: a header, a 1-px rule, and the scrollable text that takes the remaining
         // height.
@@ -688,12 +688,12 @@ public sealed class FenetreInstalleur : Window
         contrat.VerticalAlignment = VerticalAlignment.Center;
         entete.Children.Add(contrat);
         grille.Children.Add(entete);
-        var filet = new Border { Height = 1, Background = GarneDex.B(_t.P, 0.18) };
+        var filet = new Border { Height = 1, Background = CharteNm.B(_t.P, 0.18) };
         Grid.SetRow(filet, 1);
         grille.Children.Add(filet);
         var texteContrat = new SelectableTextBlock
         {
-            FontFamily = GarneDex.Famille, FontSize = 12.5, LineHeight = 19, TextWrapping = TextWrapping.Wrap,
+            FontFamily = CharteNm.Famille, FontSize = 12.5, LineHeight = 19, TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(18, 12, 22, 16),
             Foreground = new SolidColorBrush(_t.Fonce),
             Inlines = MiseEnFormeCluf(_ctx.ClufAffiche)
@@ -702,11 +702,11 @@ public sealed class FenetreInstalleur : Window
         Grid.SetRow(defil, 2);
         grille.Children.Add(defil);
         carte.Child = grille;
-        _zone.Children.Add(GarneDex.Pos(carte, 54, 52));
+        _zone.Children.Add(CharteNm.Pos(carte, 54, 52));
         // When the flag is set, a notice under the card states which language version of the
         // contract prevails.
         if (Textes.ClufEnAnglaisDansAutreLangue)
-            _zone.Children.Add(GarneDex.Pos(_t.Texte(Textes.T("Version anglaise du contrat (traduction de courtoisie) : la version française prévaut."), 11, FontWeight.Normal, _t.Meta), 54, 339));
+            _zone.Children.Add(CharteNm.Pos(_t.Texte(Textes.T("Version anglaise du contrat (traduction de courtoisie) : la version française prévaut."), 11, FontWeight.Normal, _t.Meta), 54, 339));
 
         // The install button stays disabled until the acceptance box is checked. Unchecking it
         // disables the button again.
@@ -714,13 +714,13 @@ public sealed class FenetreInstalleur : Window
         installer.IsEnabled = false;
         var accord = new CaseNm(_t, Textes.T("J'accepte les termes du contrat de licence"), cochee: false, taille: 13);
         accord.Change += v => installer.IsEnabled = v;
-        _zone.Children.Add(GarneDex.Pos(accord, 54, 360));
+        _zone.Children.Add(CharteNm.Pos(accord, 54, 360));
 
         var retour = Bouton(Textes.T("Retour"), PageAccueil, principal: false, hauteur: 36);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         actions.Children.Add(retour);
         actions.Children.Add(installer);
-        _zone.Children.Add(GarneDex.Pos(actions, null, 351, 54));
+        _zone.Children.Add(CharteNm.Pos(actions, null, 351, 54));
         // Replaces the Enter action set by Bouton. It re-checks IsEnabled, because Enter would
         // otherwise install without acceptance.
         _actionPrincipale = () => { if (installer.IsEnabled) { _opt.ContratAccepte = true; VerifierOuvertPuisInstaller(); } };
@@ -854,7 +854,7 @@ public sealed class FenetreInstalleur : Window
         // forcer switches the next click from a polite close to termination. quittee, set by
         // cancel, stops the wait loop and suppresses suite.
         bool forcer = false, quittee = false;
-        DrabeNex? fermer = null;
+        BoutonNm? fermer = null;
         fermer = Bouton(Textes.T("Fermer {0} et continuer", _cfg.Nom), async () =>
         {
             // The button disables itself to ignore repeated clicks while a close or termination is
@@ -1024,7 +1024,7 @@ public sealed class FenetreInstalleur : Window
             var ligne = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             ligne.Children.Add(txt);
             ligne.Children.Add(lien);
-            _zone.Children.Add(GarneDex.Pos(ligne, 54, 334));
+            _zone.Children.Add(CharteNm.Pos(ligne, 54, 334));
         }
         else Info(toast);
         _actionAnnuler = Quitter;
@@ -1090,7 +1090,7 @@ public sealed class FenetreInstalleur : Window
         // engine and by the final page.
         var conserver = new CaseNm(_t, Textes.T("Conserver mes données (documents, réglages, licence)"), _opt.ConserverDonnees);
         conserver.Change += v => _opt.ConserverDonnees = v;
-        _zone.Children.Add(GarneDex.Pos(conserver, 54, 336));
+        _zone.Children.Add(CharteNm.Pos(conserver, 54, 336));
         _actionAnnuler = Quitter;
     }
 

@@ -242,7 +242,7 @@ namespace GardaDex
 
         public static AppBuilder BuildAvaloniaApp(Contexte ctx)
         {
-            // The default font is the same embedded family as GarneDex.Famille, so controls without
+            // The default font is the same embedded family as CharteNm.Famille, so controls without
             // an explicit font match the themed ones.
             return AppBuilder.Configure(() => new App(ctx))
                 .UsePlatformDetect()

@@ -14,7 +14,7 @@ namespace GardaDex;
 
 // Marque « NM » : lettres + ruban en huit, dont le brin passe devant (le ruban est évidé le long de
 // l'axe du brin). C'est un CONTRÔLE, pas une image : les contours vectoriels restent nets à toute taille.
-public sealed class GalriVia : Control
+public sealed class MarqueNm : Control
 {
     /// Couleur des lettres.
     public IBrush Encre { get; set; } = new SolidColorBrush(Color.Parse("#0a1128"));

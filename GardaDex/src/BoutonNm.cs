@@ -2,7 +2,7 @@
  * A clickable control built on Border that raises Clic on a left-button release inside its bounds,
  * or on Enter or Space while focused, in both cases only when effectively enabled. Peindre applies
  * every visual state: hover, keyboard focus and enabled. The constructor wires it to pointer,
- * focus and IsEnabled changes and calls it once at the end. Colours come from the GarneDex
+ * focus and IsEnabled changes and calls it once at the end. Colours come from the CharteNm
  * instance passed in, which the button keeps and reads on each repaint.
  */
 using Avalonia;
@@ -16,9 +16,9 @@ namespace GardaDex;
 
 // Bouton sur Border (pas sur Button) : rien d'autre que Peindre ne le peint.
 // Principal = couleur d'action pleine, secondaire = contour seul.
-public sealed class DrabeNex : Border
+public sealed class BoutonNm : Border
 {
-    private readonly GarneDex _t;
+    private readonly CharteNm _t;
     private readonly bool _principal;
     private readonly TextBlock _texte;
     /// <summary>
@@ -26,7 +26,7 @@ public sealed class DrabeNex : Border
     /// </summary>
     private bool _survol;
 
-    public DrabeNex(GarneDex t, string texte, bool principal = true, double hauteur = 40)
+    public BoutonNm(CharteNm t, string texte, bool principal = true, double hauteur = 40)
     {
         _t = t;
         _principal = principal;
@@ -39,7 +39,7 @@ public sealed class DrabeNex : Border
         // ou Espace déclenche l'action — indispensable pour utiliser l'écran sans souris (accessibilité).
         Focusable = true;
         IsTabStop = true;
-        _texte = new TextBlock { Text = texte, FontFamily = GarneDex.Famille, FontSize = 14, FontWeight = FontWeight.SemiBold,
+        _texte = new TextBlock { Text = texte, FontFamily = CharteNm.Famille, FontSize = 14, FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
         Child = _texte;
         // The event argument is unused; only the enter or exit flag matters.
@@ -90,21 +90,21 @@ public sealed class DrabeNex : Border
             BorderThickness = new Thickness(0);
             _texte.Foreground = new SolidColorBrush(_t.SurP);
             BoxShadow = new BoxShadows(new BoxShadow { OffsetY = 8, Blur = 20,
-                Color = GarneDex.Alpha(_t.P, _survol ? .34 : .26) });
+                Color = CharteNm.Alpha(_t.P, _survol ? .34 : .26) });
         }
         else
         {
             // Hover raises the values passed for the background from 0.78 to 0.96 and for the
             // border from .34 to .55.
-            Background = GarneDex.B(Colors.White, _survol ? 0.96 : 0.78);
-            BorderBrush = GarneDex.B(_t.P, _survol ? .55 : .34);
+            Background = CharteNm.B(Colors.White, _survol ? 0.96 : 0.78);
+            BorderBrush = CharteNm.B(_t.P, _survol ? .55 : .34);
             BorderThickness = new Thickness(1);
             _texte.Foreground = new SolidColorBrush(_t.Slogan);
             BoxShadow = default;
         }
         // Focus clavier : anneau de la couleur principale autour du bouton.
         if (IsFocused && IsKeyboardFocusWithin)
-            BoxShadow = new BoxShadows(new BoxShadow { Spread = 3, Color = GarneDex.Alpha(_t.P, 0.35) });
+            BoxShadow = new BoxShadows(new BoxShadow { Spread = 3, Color = CharteNm.Alpha(_t.P, 0.35) });
         // Aucune action disponible (p. ex. Terminer tant que l'installation tourne encore) : bouton atténué
         // qui ignore le clic.
         Opacity = IsEnabled ? 1 : 0.45;

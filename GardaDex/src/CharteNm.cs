@@ -13,7 +13,7 @@ using GardaDex.Moteur;
 namespace GardaDex
 {
     /// <summary>Construction partagée des composants graphiques de la charte NM.</summary>
-    public sealed class GarneDex
+    public sealed class CharteNm
     {
         public static readonly FontFamily Famille = new FontFamily("avares://GardaDex/Polices#Inter NM");
 
@@ -30,7 +30,7 @@ namespace GardaDex
         public Color Titre { get; }
         public Color Pied { get; }
 
-        public GarneDex(CouleursProduit c)
+        public CharteNm(CouleursProduit c)
         {
             P = Color.Parse(c.Principale);
             SurP = Color.Parse(c.TexteSurPrincipale);
