@@ -80,7 +80,7 @@ public sealed class LigneDeCommande
     public bool ApercuLangues { get; set; }
 
     // Options d'autres installateurs : acceptées sans effet plutôt que déclarées inconnues.
-    private static readonly HashSet<string> IgnoresTrait = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> OptionsIgnorees = new(StringComparer.OrdinalIgnoreCase)
     {
         "--force-run", "/suppressmsgboxes", "/norestart", "/sp-", "/nocancel",
     };
@@ -146,7 +146,7 @@ public sealed class LigneDeCommande
                 default:
                     // The ignore set compares without regard to case, and these keys are dropped
                     // without going to Inconnus.
-                    if (IgnoresTrait.Contains(cle)) break;
+                    if (OptionsIgnorees.Contains(cle)) break;
                     // Un dossier sans guillemets arrive en plusieurs mots : on raccroche tout fragment
                     // qui suit au dossier déjà donné.
                     if (r.Options.Dossier is not null && !a.StartsWith('/') && !a.StartsWith('-'))
