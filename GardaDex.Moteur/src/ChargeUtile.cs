@@ -155,7 +155,7 @@ public sealed class ChargeUtile
     {
         using var flux = new FileStream(Fichier, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
         using var sous = new SousFlux(flux, DebutArchive, LongueurArchive);
-        using var md5 = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        using var sha256 = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         // Reads in 1 MiB chunks, checks for cancellation once per chunk and reports the fraction
         // read, or 1 for an empty archive.
         var tampon = new byte[1 << 20];
@@ -164,19 +164,19 @@ public sealed class ChargeUtile
         while ((n = sous.Read(tampon, 0, tampon.Length)) > 0)
         {
             annulation.ThrowIfCancellationRequested();
-            md5.AppendData(tampon, 0, n);
+            sha256.AppendData(tampon, 0, n);
             lu += n;
             progression?.Report(LongueurArchive == 0 ? 1 : (double)lu / LongueurArchive);
         }
         // Compares the hex digest with the index value, ignoring case.
-        return Convert.ToHexString(md5.GetHashAndReset()).Equals(Index.Sha256Archive, StringComparison.OrdinalIgnoreCase);
+        return Convert.ToHexString(sha256.GetHashAndReset()).Equals(Index.Sha256Archive, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
     /// Reconstitue les fichiers dans <paramref name="destination"/>.
     /// Renvoie les chemins réellement écrits, relatifs à destination.
     /// </summary>
-    public List<string> Extraire(string destination, IProgress<(long dej, long tot, string fev)>? progression = null, CancellationToken annulation = default)
+    public List<string> Extraire(string destination, IProgress<(long fait, long total, string fichier)>? progression = null, CancellationToken annulation = default)
     {
         // The root ends with exactly one separator, so the prefix check below rejects sibling
         // folders: for root "C:\App\", the target "C:\App2\x" fails.

@@ -226,20 +226,19 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
         }
 
         p?.Report(new Avancement(0.88, Textes.T("Nettoyage…")));
-        var c2 = c;
         // Protected patterns are expanded with the same Chemins as the data paths, so both compare
         // in the same form.
-        var protegees = _cfg.DonneesProtegees.Select(c2.Developper).ToList();
+        var protegees = _cfg.DonneesProtegees.Select(c.Developper).ToList();
         // Listed files are deleted whatever ConserverDonnees says, unless protected. Only a plain
         // file is deleted here; a folder at such a path is left alone.
-        foreach (var d in _cfg.SupprimerALaDesinstallation.Select(c2.Developper))
+        foreach (var d in _cfg.SupprimerALaDesinstallation.Select(c.Developper))
         {
             if (EstProtege(d, protegees)) { _j.Ecrire("Conservé (donnée protégée) : " + d); continue; }
             if (File.Exists(d) && SupprimerFichier(d)) _j.Ecrire("Supprimé : " + d);
         }
         // User data is removed only when the options do not ask to keep it.
         if (!o.ConserverDonnees)
-            foreach (var d in _cfg.Donnees.Select(c2.Developper))
+            foreach (var d in _cfg.Donnees.Select(c.Developper))
             {
                 if (EstProtege(d, protegees)) { _j.Ecrire("Données conservées (protégées) : " + d); continue; }
                 if (Directory.Exists(d))

@@ -12,7 +12,6 @@
  * interrupted run can restore it on the next attempt.
  */
 using System.Globalization;
-using Microsoft.Win32;
 
 namespace GardaDex.Moteur;
 
@@ -86,45 +85,45 @@ public sealed class Installateur
     /// </summary>
     public Analyse Analyser(OptionsInstallation o)
     {
-        // reif holds what Detection.Nm reports, and its non-null Dossier decides the first branch
-        // below. anciennes lists the installs left by older installers and may be empty.
-        var reif = Detection.Nm(_cfg, _sys.Registre);
+        // existante holds what Detection.Nm reports, and its non-null Dossier decides the first
+        // branch below. anciennes lists the installs left by older installers and may be empty.
+        var existante = Detection.Nm(_cfg, _sys.Registre);
         var anciennes = Detection.Anciennes(_cfg, _sys.Registre);
         Portee cible;
         string dossier;
         ModeInstallation mode;
         var dossierImpose = false;
-        var porteeVioleeMigration = false;
+        var porteeModifiable = false;
         // The branches are checked in priority order: an existing install by this engine wins over
         // older installs, which win over a fresh install.
-        if (reif?.Dossier is not null)
+        if (existante?.Dossier is not null)
         {
             // Already installed: reinstall / update at that scope. The scope can change
             // from the current user to the machine.
-            cible = reif.Portee;
-            dossier = reif.Dossier;
+            cible = existante.Portee;
+            dossier = existante.Dossier;
             dossierImpose = true;
             // The sign of the comparison picks the mode. A positive result (configured version
             // ahead of the installed one) gives an update, zero gives a repair, and a negative one
             // gives a reinstallation over a newer version.
-            var cmp = Detection.ComparerVersions(_cfg.Version, reif.Version);
+            var cmp = Detection.ComparerVersions(_cfg.Version, existante.Version);
             mode = cmp > 0 ? ModeInstallation.Mise_a_jour
                  : cmp == 0 ? ModeInstallation.Reparation
                  : ModeInstallation.Reinstallation;
-            // porteeVioleeMigration becomes Analyse.PorteeModifiable whatever o.Portee holds. Only
+            // porteeModifiable becomes Analyse.PorteeModifiable whatever o.Portee holds. Only
             // an explicit "machine" option switches the target right away; otherwise
             // AppliquerPorteeParDefaut or ChangerPortee may switch it later.
-            if (reif.Portee == Portee.Utilisateur && _cfg.Service is not null)
+            if (existante.Portee == Portee.Utilisateur && _cfg.Service is not null)
             {
                 // Service product at the current user: the scope may change to the machine,
                 // which the service needs.
-                porteeVioleeMigration = true;
+                porteeModifiable = true;
                 if (o.Portee == "machine")
                 {
                     cible = Portee.Machine;
                     // Passing the user folder lets DossierMachine reject a typed folder that is
                     // the same as the per-user install and fall back to the machine default.
-                    dossier = DossierMachine(reif.Dossier, o.Dossier);
+                    dossier = DossierMachine(existante.Dossier, o.Dossier);
                 }
             }
         }
@@ -159,13 +158,13 @@ public sealed class Installateur
         // ServiceInstalle is true only when the scope stays the same and a service is known for
         // the existing folder, either from its manifest or because Windows still reports the
         // configured service. It feeds the default of the service checkbox.
-        var meme = reif?.Dossier is not null && cible == reif.Portee
-                   && ServiceExistant(ManifesteInstallation.Lire(reif.Dossier)) is not null;
+        var serviceInstalle = existante?.Dossier is not null && cible == existante.Portee
+                              && ServiceExistant(ManifesteInstallation.Lire(existante.Dossier)) is not null;
         // Compares major versions only. For example, configured "3.2.1" becomes "3.0.0" and
         // installed "2.9.0" becomes "2.0.0", so the result is positive and the licence is shown
         // again. A missing installed version counts as "0", which becomes "0.0.0".
-        var mineure = reif is not null
-                      && Detection.ComparerVersions(Majeure(_cfg.Version), Majeure(reif.Version ?? "0")) > 0;
+        var nouvelleMajeure = existante is not null
+                              && Detection.ComparerVersions(Majeure(_cfg.Version), Majeure(existante.Version ?? "0")) > 0;
 
         // Dossier is normalised with GetFullPath here, so later MemeDossier checks and the
         // staging-folder names work on absolute paths. BesoinAdministrateur stays false when the
@@ -173,20 +172,20 @@ public sealed class Installateur
         var analyse = new Analyse
         {
             Mode = mode,
-            Existante = reif,
+            Existante = existante,
             Anciennes = anciennes,
             Dossier = Path.GetFullPath(dossier),
             Portee = cible,
             DossierImpose = dossierImpose,
-            PorteeModifiable = porteeVioleeMigration,
+            PorteeModifiable = porteeModifiable,
             BesoinAdministrateur = administrateur && !_sys.EstAdministrateur,
-            AfficherContrat = mode is ModeInstallation.Nouvelle or ModeInstallation.Migration || mineure,
+            AfficherContrat = mode is ModeInstallation.Nouvelle or ModeInstallation.Migration || nouvelleMajeure,
             EspaceNecessaire = _charge.Index.TailleTotale,
-            ServiceInstalle = meme,
+            ServiceInstalle = serviceInstalle,
         };
         _j.Ecrire(
-            $"Analyse : {mode}, portée {cible}{(analyse.ChangementPortee ? $" (changement de portée : installation de l'utilisateur courant « {reif!.Dossier} » remplacée)" : "")}, dossier « {analyse.Dossier} », " +
-            $"installée : {reif?.Version ?? "non"}, " +
+            $"Analyse : {mode}, portée {cible}{(analyse.ChangementPortee ? $" (changement de portée : installation de l'utilisateur courant « {existante!.Dossier} » remplacée)" : "")}, dossier « {analyse.Dossier} », " +
+            $"installée : {existante?.Version ?? "non"}, " +
             $"anciennes : {(anciennes.Count == 0 ? "aucune" : string.Join(", ", anciennes.Select(x => $"{x.Type} {x.Version} ({x.Ruche})")))}, " +
             $"administrateur : {_sys.EstAdministrateur}");
         return analyse;
@@ -439,13 +438,13 @@ public sealed class Installateur
         // unwinds.
         if (suspendu == null)
             return false;
-        var s = suspendu!.Service;
+        var s = suspendu.Service;
         try
         {
             RetablirDemarrage(_sys, s.Nom, _j);
             // The start type is restored even for a service that was stopped before the copy; only
             // a service that was running is started again.
-            if (!suspendu!.EtaitEnMarche)
+            if (!suspendu.EtaitEnMarche)
                 return false;
             _sys.Services.Demarrer(s.Nom);
             _j.Ecrire($"Installation interrompue ({e.Message}) : service « {s.Nom} » redémarré");
@@ -545,7 +544,7 @@ public sealed class Installateur
             {
                 // Dossier des données préparé pour le compte du service à la création du service,
                 // ou s'il manque.
-                if (cree || !System.IO.Directory.Exists(sI.DossierDonnees))
+                if (cree || !Directory.Exists(sI.DossierDonnees))
                 {
                     _sys.Services.PreparerDossier(sI.DossierDonnees, sI.Compte);
                     _j.Ecrire($"Dossier des données du service : {sI.DossierDonnees} (modification pour {sI.Compte})");
@@ -592,8 +591,8 @@ public sealed class Installateur
         // An explicit true or false wins. With null, a new service starts unless its start mode is
         // manual, and an updated one starts only if it was running; for example, an update of a
         // service that was stopped leaves it stopped.
-        var democ = demarrer ?? (cree ? s.Demarrage != "manuel" : etaitEnMarche);
-        if (democ)
+        var aDemarrer = demarrer ?? (cree ? s.Demarrage != "manuel" : etaitEnMarche);
+        if (aDemarrer)
         {
             try
             {
@@ -1081,13 +1080,13 @@ public sealed class Installateur
         CancellationToken annulation)
     {
         // Existante and its Dossier are non-null here because ChangementPortee is true.
-        var e0 = a.Existante!;
-        var dossier = e0.Dossier!;
+        var existante = a.Existante!;
+        var dossier = existante.Dossier!;
         _j.Ecrire("Changement de portée : retrait de l'installation pour l'utilisateur courant « " + dossier + " » (données conservées)");
         try
         {
             var d = new Desinstallateur(_cfg, _sys, _j);
-            var ancien = new Installee(Path.GetFullPath(dossier), Portee.Utilisateur, e0.Version,
+            var ancien = new Installee(Path.GetFullPath(dossier), Portee.Utilisateur, existante.Version,
                 ManifesteInstallation.Lire(dossier));
             // The old per-user folder is uninstalled with data kept, using the same close callback
             // and cancellation token as the installation.

@@ -40,11 +40,11 @@ public sealed class ServicesSimules(string racine) : IServicesWindows
             : EtatService.Absent;
     public bool CreerOuMettreAJour(DefinitionService d)
     {
-        var d2 = Lire();
+        var services = Lire();
         // State, account and start mode are set only when the service is created. An update keeps
         // them and replaces only the display name, description, command line and recovery flag.
         // The method returns true when the service was new.
-        bool creee = !d2.TryGetValue(d.Nom, out var it);
+        bool creee = !services.TryGetValue(d.Nom, out var it);
         if (creee) it = new()
         {
             ["etat"] = "arrêté",
@@ -55,8 +55,8 @@ public sealed class ServicesSimules(string racine) : IServicesWindows
         it["description"] = d.Description;
         it["ligne"] = d.LigneDeCommande;
         it["reprise"] = d.RedemarrerSiEchec ? "oui" : "non";
-        d2[d.Nom] = it;
-        Ecrire(d2);
+        services[d.Nom] = it;
+        Ecrire(services);
         Consigner($"service {(creee ? "créé" : "mis à jour")} {d.Nom} : {d.LigneDeCommande} ({it["compte"]}, {it["demarrage"]})");
         return creee;
     }

@@ -146,7 +146,7 @@ public sealed class SystemeSimule : ISysteme
             var desinstalleur = registre.LireTexte(ruche, cle, "UninstallString");
             // A key matches when its InstallLocation is the same folder, ignoring case and
             // trailing separators, or when its UninstallString contains the folder path.
-            if (!(emplacement is not null && SameDir(emplacement, dossier!) || desinstalleur is not null && dossier is not null && desinstalleur.Contains(dossier, StringComparison.OrdinalIgnoreCase))) continue;
+            if (!(emplacement is not null && MemeDossier(emplacement, dossier!) || desinstalleur is not null && dossier is not null && desinstalleur.Contains(dossier, StringComparison.OrdinalIgnoreCase))) continue;
             registre.SupprimerArbre(ruche, cle);
             // This also removes the Software key named like the Uninstall subkey:
             // ...\Uninstall\Outil deletes Software\Outil in the same hive, and the +1 skips the
@@ -157,7 +157,7 @@ public sealed class SystemeSimule : ISysteme
         if (dossier is not null && Directory.Exists(dossier)) Directory.Delete(dossier, recursive: true);
         return 0;
     }
-    private static bool SameDir(string a, string b) => string.Equals(Path.GetFullPath(a).TrimEnd('/', '\\'), Path.GetFullPath(b).TrimEnd('/', '\\'), StringComparison.OrdinalIgnoreCase);
+    private static bool MemeDossier(string a, string b) => string.Equals(Path.GetFullPath(a).TrimEnd('/', '\\'), Path.GetFullPath(b).TrimEnd('/', '\\'), StringComparison.OrdinalIgnoreCase);
     public void Lancer(string fichier, string arguments) => Lances.Add((fichier + " " + arguments).Trim());
     public void Ouvrir(string chemin) => Lances.Add("ouvrir " + chemin);
     public bool RelancerEnAdministrateur(IEnumerable<string> arguments)
