@@ -115,7 +115,7 @@ public sealed class Contexte
         // In folder mode only the file is tried, and embedded resources are never read; otherwise
         // the manifest resource is looked up by its exact name. A missing required resource
         // throws; a missing optional one gives an empty array.
-        byte[] Bd(string nom, bool requis = true)
+        byte[] Ressource(string nom, bool requis = true)
         {
             if (l.DossierProduit is not null)
             {
@@ -135,9 +135,9 @@ public sealed class Contexte
         // produit.json must be read first, because Textes.Initialiser needs its proposed
         // languages. Every language-dependent property of Contexte reads Textes when accessed, so
         // it depends on this call.
-        var config = ConfigProduit.Lire(Encoding.UTF8.GetString(Bd("produit.json")));
+        var config = ConfigProduit.Lire(Encoding.UTF8.GetString(Ressource("produit.json")));
         Textes.Initialiser(config.LanguesProposees, l.Langue, l.ApercuLangues);
-        byte[] ecm = Bd("cluf-en.txt", requis: false), ics = Bd("icone.ico", requis: false);
+        byte[] clufEn = Ressource("cluf-en.txt", requis: false), icone = Ressource("icone.ico", requis: false);
         // Without an explicit root, the simulated system lives under the temp folder in
         // gardadex-simulation/<product Id>, one folder per product.
         ISysteme sys = l.Simulation
@@ -155,15 +155,15 @@ public sealed class Contexte
         // "service" wins over both other names, even when uninstalling.
         string nomJournal = l.InstallerService ? "service" : (desinstall ? "desinstallation" : "installation");
         var journal = new Journal(l.Journal ?? Journal.Chemin(sys, config.Id, nomJournal));
-        journal.Ecrire($"{config.Nom} {config.Version} — {(desinstall ? "désinstalleur" : "installeur")} NM {"1.12.2"}, {sys.Nom}, " +
+        journal.Ecrire($"{config.Nom} {config.Version} — {(desinstall ? "désinstalleur" : "installeur")} NM 1.12.2, {sys.Nom}, " +
             $"arguments : {string.Join(' ', args)}");
 
         // Logo, background and cluf.txt are required here, so a missing one throws after the log
         // has already been started. Empty optional files count as absent.
         return new Contexte
         {
-            Config = config, Logo = Bd("logo.png"), Fond = Bd("fond.png"), Icone = ics.Length > 0 ? ics : null,
-            Cluf = Encoding.UTF8.GetString(Bd("cluf.txt")), ClufEn = ecm.Length > 0 ? Encoding.UTF8.GetString(ecm) : null,
+            Config = config, Logo = Ressource("logo.png"), Fond = Ressource("fond.png"), Icone = icone.Length > 0 ? icone : null,
+            Cluf = Encoding.UTF8.GetString(Ressource("cluf.txt")), ClufEn = clufEn.Length > 0 ? Encoding.UTF8.GetString(clufEn) : null,
             Sys = sys, Args = l, ArgsBruts = args, Charge = charge, Journal = journal,
             Desinstallation = desinstall, Exe = exe
         };

@@ -100,7 +100,6 @@ public sealed class FenetreInstalleur : Window
     /// afterwards.
     /// </summary>
     private Action? _actionPrincipale, _actionAnnuler;
-    private string? _dossierInstalle;
     /// <summary>
     /// _verification stops the pre-install and pre-uninstall checks from running twice while they
     /// await. _fermetureAnnulee records that the user cancelled a close prompt raised by the
@@ -678,12 +677,12 @@ public sealed class FenetreInstalleur : Window
         RenderOptions.SetBitmapInterpolationMode(miniLogo, BitmapInterpolationMode.HighQuality);
         DockPanel.SetDock(miniLogo, Dock.Left);
         entete.Children.Add(miniLogo);
-        var com = _t.Texte(_cfg.Nom + " · PelsaVel", 12, FontWeight.SemiBold, _t.Slogan);
-        com.VerticalAlignment = VerticalAlignment.Center;
+        var produit = _t.Texte(_cfg.Nom + " · PelsaVel", 12, FontWeight.SemiBold, _t.Slogan);
+        produit.VerticalAlignment = VerticalAlignment.Center;
         // The right-docked name is added before the title. The title, as the last child, then
         // fills the space left between the logo and the name.
-        DockPanel.SetDock(com, Dock.Right);
-        entete.Children.Add(com);
+        DockPanel.SetDock(produit, Dock.Right);
+        entete.Children.Add(produit);
         var contrat = _t.Texte(Textes.T("Contrat de licence utilisateur final"), 15, FontWeight.ExtraBold, _t.Fonce);
         contrat.VerticalAlignment = VerticalAlignment.Center;
         entete.Children.Add(contrat);
@@ -1000,7 +999,7 @@ public sealed class FenetreInstalleur : Window
         var finTexte = _ctx.TexteFin;
         // A product-specific end text is rendered with the computer name. Otherwise the default
         // Desktop and Start menu hint is shown.
-        var toast = finTexte is not null
+        var message = finTexte is not null
             ? ConfigProduit.Rendre(finTexte, _ctx.Sys.NomOrdinateur)
             : Textes.T("Retrouvez {0} sur le Bureau et dans le menu Démarrer, dossier PelsaVel.", _cfg.Nom);
         // The engine's service summary replaces the step text, in red when the service ended in
@@ -1018,7 +1017,7 @@ public sealed class FenetreInstalleur : Window
             var lien = new LienNm(_t, Textes.ProduitEnAnglais && _cfg.LienFin.TexteEn is not null ? _cfg.LienFin.TexteEn : _cfg.LienFin.Texte, 12.5);
             var cible = _cfg.LienFin.CibleDeveloppee(new Chemins(_ctx.Sys, a.Portee, a.Dossier), _ctx.Sys.NomOrdinateur);
             lien.Clic += () => { try { _ctx.Sys.Ouvrir(cible); } catch (Exception ex) { _ctx.Journal.Ecrire("Ouverture impossible : " + ex.Message); } };
-            var txt = _t.Texte(toast, 12.5, FontWeight.Normal, _t.Meta);
+            var txt = _t.Texte(message, 12.5, FontWeight.Normal, _t.Meta);
             txt.TextTrimming = TextTrimming.CharacterEllipsis;
             txt.MaxWidth = 420;
             var ligne = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -1026,7 +1025,7 @@ public sealed class FenetreInstalleur : Window
             ligne.Children.Add(lien);
             _zone.Children.Add(CharteNm.Pos(ligne, 54, 334));
         }
-        else Info(toast);
+        else Info(message);
         _actionAnnuler = Quitter;
         // Brings the window to the front at the end of the install.
         Activate();
@@ -1102,7 +1101,6 @@ public sealed class FenetreInstalleur : Window
     {
         var i = _installee!;
         _occupe = true;
-        _dossierInstalle = i.Dossier;
         var libelle = Textes.T("Désinstallation");
         PageProgression(libelle);
         var progression = new ProgressionSynchrone<Avancement>(x => Dispatcher.UIThread.Post(() => Avancer(x, libelle)));
@@ -1148,14 +1146,14 @@ public sealed class FenetreInstalleur : Window
     {
         Directory.CreateDirectory(dossier);
         var nomScenario = _ctx.Args.Inconnus.FirstOrDefault(x => x.StartsWith("--scenario=", StringComparison.Ordinal))?["--scenario=".Length..] ?? "complet";
-        var pre = _cfg.Id + "-";
+        var prefixe = _cfg.Id + "-";
 
         // Waits 1300 ms by default so the entry animation finishes, then saves "<id>-<name>.png"
         // in the folder.
-        async Task Att(string nom, int attente = 1300)
+        async Task Capturer(string nom, int attente = 1300)
         {
             await Task.Delay(attente);
-            var chemin = Path.Combine(dossier, pre + nom + ".png");
+            var chemin = Path.Combine(dossier, prefixe + nom + ".png");
             // Capture de l'affichage réel avec /usr/bin/import quand un écran X est disponible ;
             // rendu interne à défaut.
             var s = RenderScaling;
@@ -1182,28 +1180,28 @@ public sealed class FenetreInstalleur : Window
         _inst = new Installateur(_cfg, _ctx.Sys, _ctx.Charge, _ctx.Journal);
         _analyse = _inst.Analyser(_opt);
         _inst.AppliquerPorteeParDefaut(_analyse, _opt);
-        PageAccueil(); await Att("1-installation-accueil");
+        PageAccueil(); await Capturer("1-installation-accueil");
         if (nomScenario == "complet")
         {
-            PageOptions(); await Att("2-installation-options");
-            PageContrat(); await Att("3-installation-contrat");
+            PageOptions(); await Capturer("2-installation-options");
+            PageContrat(); await Capturer("3-installation-contrat");
             PageProgression(Textes.T("Installation")); await Task.Delay(300);
             Avancer(new Avancement(0.42, Textes.T("Copie des fichiers…")), Textes.T("Installation"));
-            await Att("4-installation-progression");
+            await Capturer("4-installation-progression");
             // A sample process with Id 1 at the target executable's path, with no-op actions, only
             // to draw the closing page.
             PageFermeture([new ProcessusOuvert(1, Path.Combine(_analyse.Dossier, _cfg.Executable))], () => { }, () => { });
-            await Att("4b-installation-logiciel-ouvert");
-            _occupe = false; PageFin(); await Att("5-installation-fin");
+            await Capturer("4b-installation-logiciel-ouvert");
+            _occupe = false; PageFin(); await Capturer("5-installation-fin");
             // A sample installed record built from the analysis lets the uninstall pages render
             // without a real installation.
             _installee = new Installee(_analyse.Dossier, _analyse.Portee, _cfg.Version, null);
-            PageConfirmation(); await Att("6-desinstallation-confirmation");
+            PageConfirmation(); await Capturer("6-desinstallation-confirmation");
             PageProgression(Textes.T("Désinstallation")); await Task.Delay(300);
             Avancer(new Avancement(0.64, Textes.T("Suppression des fichiers…")), Textes.T("Désinstallation"));
-            await Att("7-desinstallation-progression");
-            _occupe = false; PageFinDesinstallation(); await Att("8-desinstallation-fin");
-            _code = 1; PageErreur(Textes.T("Le fichier d'installation est incomplet ou endommagé. Téléchargez-le de nouveau."), false); await Att("9-installation-erreur");
+            await Capturer("7-desinstallation-progression");
+            _occupe = false; PageFinDesinstallation(); await Capturer("8-desinstallation-fin");
+            _code = 1; PageErreur(Textes.T("Le fichier d'installation est incomplet ou endommagé. Téléchargez-le de nouveau."), false); await Capturer("9-installation-erreur");
         }
         _occupe = false;
         // The tour always ends the application with exit code 0, whatever _code the last page set.

@@ -119,8 +119,7 @@ namespace GardaDex
             // and for --service=abc the slice keeps abc, whose result becomes the exit code.
             if (args.Length == 1 && args[0].StartsWith("--service=", StringComparison.OrdinalIgnoreCase))
             {
-                var cle = args[0];
-                return HoteService.Lancer(cle[("--service=".Length)..]);
+                return HoteService.Lancer(args[0]["--service=".Length..]);
             }
             Contexte ctx;
             // Since ctx does not exist yet, a loading failure cannot go to the journal: its
@@ -174,7 +173,7 @@ namespace GardaDex
                 int code = Installateur.InstallerOuReparerService(
                     ctx.Config, ctx.Sys, ctx.Journal, ctx.Args.DossierDesinstallation, ctx.Exe,
                     out var bilanService);
-                if (bilanService.Texte is { } appel) Console.WriteLine(appel);
+                if (bilanService.Texte is { } texte) Console.WriteLine(texte);
                 ctx.Journal.Ecrire($"Code de sortie : {code}");
                 return code;
             }
@@ -299,25 +298,25 @@ namespace GardaDex
 
         public static int Desinstaller(Contexte ctx)
         {
-            var deu = new Desinstallateur(ctx.Config, ctx.Sys, ctx.Journal);
+            var desinstallateur = new Desinstallateur(ctx.Config, ctx.Sys, ctx.Journal);
             try
             {
                 // An explicit uninstall folder wins; otherwise the executable's folder is used,
                 // except for the temporary copy, whose folder is the temp one, so null is passed
                 // instead.
-                var cible = deu.Trouver(ctx.Args.DossierDesinstallation
+                var cible = desinstallateur.Trouver(ctx.Args.DossierDesinstallation
                     ?? (ctx.Args.DepuisTemp ? null : Path.GetDirectoryName(ctx.Exe)));
                 if (cible is null)
                 {
                     ctx.Journal.Ecrire($"{ctx.Config.Nom} n'est pas installé.");
                     return 1;
                 }
-                if (deu.BesoinAdministrateur(cible))
+                if (desinstallateur.BesoinAdministrateur(cible))
                 {
                     ctx.Journal.Ecrire("Droits d'administrateur nécessaires.");
                     return 3;
                 }
-                deu.Desinstaller(cible, ctx.Args.Options, null, p => Silencieux.Fermer(ctx, p), ctx.Exe, default);
+                desinstallateur.Desinstaller(cible, ctx.Args.Options, null, p => Silencieux.Fermer(ctx, p), ctx.Exe, default);
                 // Only the temporary copy is handed to SupprimerApresSortie; a run from elsewhere
                 // leaves its executable in place.
                 if (ctx.Args.DepuisTemp) ctx.Sys.SupprimerApresSortie(ctx.Exe);
