@@ -177,17 +177,8 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
                     continue;
                 }
 
-                try
-                {
-                    // Attributes are reset first so read-only files can be deleted. A failure is
-                    // logged and the loop goes on.
-                    File.SetAttributes(f, FileAttributes.Normal);
-                    File.Delete(f);
-                }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                {
-                    _j.Ecrire($"Avertissement : {f} non supprimé ({ex.Message})");
-                }
+                // A file that cannot be deleted is logged and the loop goes on.
+                SupprimerFichier(f);
 
                 // Progress is reported every 20 files and mapped onto 0.15 to 0.85. For example,
                 // 40 of 200 files gives 0.15 + 0.7 × 40 / 200 = 0.29.
@@ -535,8 +526,8 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
         !string.Equals(Sep(motif), Sep(d), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Deletes a file, read-only included. As in the file loop of Desinstaller, a file that cannot
-    /// be deleted is only logged, and false is returned.
+    /// Deletes a file, read-only included: attributes are reset first. A file that cannot be
+    /// deleted is only logged, and false is returned.
     /// </summary>
     private bool SupprimerFichier(string f)
     {
@@ -565,18 +556,8 @@ public sealed class Desinstallateur(ConfigProduit cfg, ISysteme sys, Journal jou
             // entry is removed, and failures are only logged.
             if (dossier && protegees.Any(p => Contient(e, p)))
                 SupprimerSaufProtegees(e, protegees);
-            else
-            {
-                try
-                {
-                    if (dossier) Installateur.SupprimerDossier(e);
-                    else { File.SetAttributes(e, FileAttributes.Normal); File.Delete(e); }
-                }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                {
-                    _j.Ecrire($"Avertissement : {e} non supprimé ({ex.Message})");
-                }
-            }
+            else if (dossier) Installateur.SupprimerDossier(e);
+            else SupprimerFichier(e);
         }
     }
 }
